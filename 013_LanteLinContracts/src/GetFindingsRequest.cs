@@ -1,0 +1,6 @@
+namespace LanteLin.Contracts;
+
+/// <summary>
+/// No parameters.
+/// </summary>
+public sealed record GetFindingsRequest();
