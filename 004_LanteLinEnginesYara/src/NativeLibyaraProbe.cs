@@ -51,6 +51,9 @@ public enum NativeLibState
 
     /// <summary>The library could not be loaded or the yr_* API surface is not importable.</summary>
     LibraryUnusable,
+
+    /// <summary>Not known to the reporter: the request never reached the probe, or the worker did not say.</summary>
+    Unknown,
 }
 
 public sealed record NativeLibProbeResult(

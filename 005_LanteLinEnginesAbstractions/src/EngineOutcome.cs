@@ -13,4 +13,18 @@ public enum EngineOutcome
     Timeout,
     Skipped,
     Unsupported,
+    /// <summary>The engine could not run (not installed, not started, or failed to load).</summary>
+    Unavailable,
+    /// <summary>The file is an online-only cloud placeholder and was not read.</summary>
+    CloudOffline,
+    /// <summary>Only the cloud reputation flagged the file: surfaced for triage, never acted on.</summary>
+    CloudOnly,
+
+    // Other names callers use for the same outcomes.
+    Ok = Clean,
+    Blocked = Threat,
+    Infected = Threat,
+    ThreatFound = Threat,
+    NotSupported = Unsupported,
+    NotApplicable = Unsupported,
 }

@@ -4,6 +4,8 @@ public interface IVerdictScanEngine
 {
     string Id { get; }
 
+    string DisplayName { get; }
+
     /// <summary>
     /// Priority is exposed per engine so callers can order verdict engines.
     /// </summary>

@@ -160,6 +160,8 @@ public static class CertificateFieldsV2
         ProductFamily.LanteLinEndpoint => "LanteLinEndpoint",
         ProductFamily.LanteLinServer => "LanteLinServer",
         ProductFamily.LanteLinTensor => "LanteLinTensor",
+        ProductFamily.UnifiedGuardia => "UnifiedGuardia",
+        ProductFamily.Quintessential => "Quintessential",
         _ => null,
     };
 
@@ -173,6 +175,8 @@ public static class CertificateFieldsV2
             case "LanteLinEndpoint": family = ProductFamily.LanteLinEndpoint; return true;
             case "LanteLinServer": family = ProductFamily.LanteLinServer; return true;
             case "LanteLinTensor": family = ProductFamily.LanteLinTensor; return true;
+            case "UnifiedGuardia": family = ProductFamily.UnifiedGuardia; return true;
+            case "Quintessential": family = ProductFamily.Quintessential; return true;
             default: family = ProductFamily.None; return false;
         }
     }

@@ -9,6 +9,11 @@ public enum ProductFamily
     LanteLinEndpoint = 1,
     LanteLinServer = 2,
     LanteLinTensor = 3,
+    UnifiedGuardia = 4,
+    Quintessential = 5,
+
+    /// <summary>The verifier's name for None (no family determined).</summary>
+    NotSpecified = None,
 }
 
 /// <summary>
@@ -20,4 +25,10 @@ public enum CertificateEdition
     HomeOffice = 1,
     Business = 2,
     Corporate = 3,
+
+    // The names the licence provider and the verifier use for the same tiers.
+    NotSpecified = None,
+    Standard = HomeOffice,
+    Advanced = Business,
+    Enterprise = Corporate,
 }

@@ -56,7 +56,10 @@ public sealed class ScanControlClientStub
       ICloudProtectionClient,
       IDarkWebClient,
       IParentalControlClient,
-      IScanHistoryClient
+      IScanHistoryClient,
+      IExclusionClient,
+      IProtectedCommandChannel,
+      IAsyncDisposable
 {
     /// <summary>
     /// Every request method passes this one message, so callers see the same text whichever feature
@@ -120,6 +123,15 @@ public sealed class ScanControlClientStub
         throw new ServiceUnavailableException(NotReady);
 
     public Task<QuarantineNowResponse> QuarantineItemNowAsync(QuarantineNowRequest request, CancellationToken cancellationToken) =>
+        throw new ServiceUnavailableException(NotReady);
+
+    public Task<ListExclusionsResponse> ListExclusionsAsync(CancellationToken cancellationToken) =>
+        throw new ServiceUnavailableException(NotReady);
+
+    public Task<AddExclusionResponse> AddExclusionAsync(AddExclusionRequest request, CancellationToken cancellationToken) =>
+        throw new ServiceUnavailableException(NotReady);
+
+    public Task<RemoveExclusionResponse> RemoveExclusionAsync(RemoveExclusionRequest request, CancellationToken cancellationToken) =>
         throw new ServiceUnavailableException(NotReady);
 
     public Task<GetLicenseInfoResponse> GetLicenseInfoAsync(CancellationToken cancellationToken) =>
@@ -677,6 +689,9 @@ public sealed class ScanControlClientStub
         throw new ServiceUnavailableException(NotReady);
 
     public Task<RescanPatchesResponse> RescanPatchesAsync(CancellationToken cancellationToken) =>
+        throw new ServiceUnavailableException(NotReady);
+
+    public Task<ProtectedSendResult> SendAsync(IpcCommand command, string? payloadJson, string? authorizationTokenId, CancellationToken cancellationToken) =>
         throw new ServiceUnavailableException(NotReady);
 
     /// <summary>

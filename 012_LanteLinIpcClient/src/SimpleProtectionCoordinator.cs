@@ -339,16 +339,16 @@ public sealed class SimpleProtectionCoordinator : INotifyPropertyChanged
                 [.. concernFindings.Select(f => f.Message)],
                 [.. concernFindings.Select(f => f.Id)]);
 
-            // A completed check that found attention is a tamper concern; Ok is healthy;
+            // A completed check that found concerns is a tamper concern; Healthy is healthy;
             // anything else is not established.
-            if (string.Equals(incoming.PostureStatus, "Attention", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(incoming.PostureStatus, "Concerns", StringComparison.OrdinalIgnoreCase))
             {
                 cycle.Tamper = SimpleEvidence.Unhealthy;
                 cycle.Add(SimpleConcern.TamperPosture);
             }
             else
             {
-                cycle.Tamper = string.Equals(incoming.PostureStatus, "Ok", StringComparison.OrdinalIgnoreCase)
+                cycle.Tamper = string.Equals(incoming.PostureStatus, "Healthy", StringComparison.OrdinalIgnoreCase)
                     ? SimpleEvidence.Healthy
                     : SimpleEvidence.Unknown;
             }
@@ -366,16 +366,16 @@ public sealed class SimpleProtectionCoordinator : INotifyPropertyChanged
         try
         {
             var r = await _firewall.GetFirewallStatusAsync(ct).ConfigureAwait(false);
-            // ONLY a definite Ok is healthy; Attention is unhealthy with a concern; any
+            // ONLY a definite Healthy is healthy; Degraded is unhealthy with a concern; any
             // other value is not established.
-            if (string.Equals(r.Status.HealthStatus, "Attention", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(r.Status.HealthStatus, "Degraded", StringComparison.OrdinalIgnoreCase))
             {
                 cycle.Firewall = SimpleEvidence.Unhealthy;
                 cycle.Add(SimpleConcern.WindowsFirewall);
             }
             else
             {
-                cycle.Firewall = string.Equals(r.Status.HealthStatus, "Ok", StringComparison.OrdinalIgnoreCase)
+                cycle.Firewall = string.Equals(r.Status.HealthStatus, "Healthy", StringComparison.OrdinalIgnoreCase)
                     ? SimpleEvidence.Healthy
                     : SimpleEvidence.Unknown;
             }

@@ -7,12 +7,11 @@ namespace LanteLin.Contracts;
 /// it explicitly rather than silently assuming a value this product was never asked to permit.
 /// </summary>
 /// <param name="Action">
-/// <c>"EnableFirewall"</c> or <c>"SetProfileInboundBlock"</c> (case-insensitive). Any other
-/// value is rejected — there is no generic add/modify/toggle-rule request shape in VG-149.
+/// <c>"EnableProfile"</c>, <c>"SetDefaultInboundBlock"</c> or <c>"StartFirewallService"</c>
+/// (trimmed, case-insensitive). Any other value is rejected — there is no generic
+/// add/modify/toggle-rule request shape in VG-149.
 /// </param>
 /// <param name="Profile">
-/// <c>"Domain"</c>, <c>"Private"</c>, or <c>"Public"</c>. Required and bounded to those three
-/// values for <c>SetProfileInboundBlock</c> (an unexpected value is rejected); ignored for
-/// <c>EnableFirewall</c> (VG-149's enable action always enables all three profiles).
+/// <c>"Domain"</c>, <c>"Private"</c>, or <c>"Public"</c>; any other value is passed on as no profile.
 /// </param>
 public sealed record FirewallRemediationRequestDto(string Action, string? Profile = null);

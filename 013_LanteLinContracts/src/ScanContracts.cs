@@ -19,7 +19,9 @@ public enum ScanType
     /// </summary>
     Quick = 0,
     Full = 1,
-    Custom = 2
+    Custom = 2,
+    /// <summary>A removable drive, scanned when it is plugged in.</summary>
+    Removable = 3
 }
 
 /// <summary>
@@ -36,7 +38,15 @@ public enum ScanState
     Paused = 2,
     Completed = 3,
     Cancelled = 4,
-    Failed = 5
+    Failed = 5,
+    Queued = 6,
+    /// <summary>Ended without a conclusive result (no engine could decide); never a clean result.</summary>
+    Incomplete = 7,
+
+    // Other names callers use for the same states.
+    Scanning = Running,
+    DetectorUnavailable = Incomplete,
+    Abandoned = Incomplete
 }
 
 /// <summary>

@@ -52,6 +52,3 @@ public sealed record TamperHardeningAuditRecordDto(
     string Action,
     string Target,
     string Outcome);
-
-/// <summary>Request to protect the product's own files with hardened OS permissions.</summary>
-public sealed record ApplySelfDefenseHardeningRequest;

@@ -45,7 +45,7 @@ public sealed class FakeScanEngine : IScanEngine, IVerdictScanEngine, IDevOnlySc
     {
         cancellationToken.ThrowIfCancellationRequested();
         return Task.FromResult(path.Contains("_threat", StringComparison.OrdinalIgnoreCase)
-            ? new EngineVerdict(Id, EngineOutcome.ThreatFound, ThreatCategory.Trojan, "Fake.Test.Threat", FakeConfidence, null, "fake match")
-            : new EngineVerdict(Id, EngineOutcome.Clean, ThreatCategory.None, null, 0, null, "fake clean"));
+            ? new EngineVerdict(Id, EngineOutcome.ThreatFound, ThreatCategory.Trojan, "Fake.Test.Threat", FakeConfidence, null, "fake match", 0)
+            : new EngineVerdict(Id, EngineOutcome.Clean, ThreatCategory.None, null, 0, null, "fake clean", 0));
     }
 }

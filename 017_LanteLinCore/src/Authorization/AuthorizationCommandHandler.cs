@@ -80,18 +80,18 @@ public sealed class AuthorizationCommandHandler : IAuthorizationCommandHandler
         // failing.
         var throttle = caller is null ? new ThrottleDecision(true, null, 0) : _throttle.Check(caller.UserSid);
         var probeHealthy = _store.ProbeHealthy();
-        // IsCompatible defaults to true when the verifier has no info, such as when no password is
+        // KdfCompatible defaults to true when the verifier has no info, such as when no password is
         // configured yet.
         var status = new AuthorizationStatusDto(
-            IsConfigured: _verifier.IsConfigured,
-            IsCompatible: info?.KdfCompatible ?? true,
+            Configured: _verifier.IsConfigured,
+            KdfCompatible: info?.KdfCompatible ?? true,
             CredentialGeneration: _verifier.CredentialGeneration,
-            LastConfiguredUtc: info?.CreatedUtc,
-            LastChangedUtc: info?.ChangedUtc,
-            IsThrottled: !throttle.Allowed,
-            ThrottleUntilUtc: throttle.RetryAfterUtc,
-            ProtectionStorageHealthy: probeHealthy,
-            StorageProblemMessage: probeHealthy
+            CreatedUtc: info?.CreatedUtc,
+            ChangedUtc: info?.ChangedUtc,
+            LockedOut: !throttle.Allowed,
+            RetryAfterUtc: throttle.RetryAfterUtc,
+            StorageHealthy: probeHealthy,
+            Message: probeHealthy
                 ? (_verifier.IsConfigured ? "Password protection is on." : "Password protection is off.")
                 : StorageUnavailableMessage(_store.LastProbeError));
         // The method does no asynchronous work; this await only keeps the async signature.
@@ -130,7 +130,7 @@ public sealed class AuthorizationCommandHandler : IAuthorizationCommandHandler
         // SetPassword is called without a current password here, unlike ChangeAsync, which passes
         // it.
         var ok = await MutateAsync(ProtectedOperationId.ChangeAuthorizationPassword, "PasswordConfigured",
-            caller, corr, ct, () => _verifier.SetPassword(req.NewPassword));
+            caller, corr, ct, () => _verifier.SetPassword(req.NewPassword, null));
         return ok ? new(true, "Password protection is on.") : new(false, StorageFailure);
     }
 

@@ -45,7 +45,7 @@ public sealed class AuthorizationThrottle : IAuthorizationThrottle
             // Callers with no recorded failures are never tracked, so Check alone adds no entries.
             if (!_callers.TryGetValue(key, out var state))
             {
-                return new ThrottleDecision(Allowed: true, CooldownUntilUtc: null, ConsecutiveFailures: 0);
+                return new ThrottleDecision(Allowed: true, RetryAfterUtc: null, FailedAttempts: 0);
             }
 
             state.LastSeen = _now();
@@ -53,10 +53,10 @@ public sealed class AuthorizationThrottle : IAuthorizationThrottle
             // until RecordSuccess removes the caller.
             if (state.CooldownUntil is { } until && _now() < until)
             {
-                return new ThrottleDecision(Allowed: false, CooldownUntilUtc: until, ConsecutiveFailures: state.ConsecutiveFailures);
+                return new ThrottleDecision(Allowed: false, RetryAfterUtc: until, FailedAttempts: state.ConsecutiveFailures);
             }
 
-            return new ThrottleDecision(Allowed: true, CooldownUntilUtc: null, ConsecutiveFailures: state.ConsecutiveFailures);
+            return new ThrottleDecision(Allowed: true, RetryAfterUtc: null, FailedAttempts: state.ConsecutiveFailures);
         }
     }
 

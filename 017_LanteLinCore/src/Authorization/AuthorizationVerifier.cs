@@ -1,3 +1,4 @@
+using LanteLin.Contracts;
 using System.Security.Cryptography;
 using System.Text;
 

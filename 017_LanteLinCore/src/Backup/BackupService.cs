@@ -41,12 +41,12 @@ public sealed class BackupService : IBackupCommandHandler
             // These validation failures are returned as responses; only a null request throws.
             if (request.Folders is null || request.Folders.Count == 0)
             {
-                return new CreateBackupResponse(false, string.Empty, 0, 0, ErrorMessage: "No folders selected.");
+                return new CreateBackupResponse(false, string.Empty, 0, 0, Error: "No folders selected.");
             }
 
             if (string.IsNullOrWhiteSpace(request.DestinationDir))
             {
-                return new CreateBackupResponse(false, string.Empty, 0, 0, ErrorMessage: "No destination selected.");
+                return new CreateBackupResponse(false, string.Empty, 0, 0, Error: "No destination selected.");
             }
 
             Directory.CreateDirectory(request.DestinationDir);
@@ -148,18 +148,18 @@ public sealed class BackupService : IBackupCommandHandler
                     string.Empty,
                     0,
                     0,
-                    ErrorMessage: "The backup could not record its creation time, so it was not kept.");
+                    Error: "The backup could not record its creation time, so it was not kept.");
             }
 
             // The size is read after the archive is closed, so it is the final on-disk length.
             long size = new FileInfo(zipPath).Length;
-            return new CreateBackupResponse(true, zipPath, size, filesAdded, ErrorMessage: null, FilesSkipped: filesSkipped);
+            return new CreateBackupResponse(true, zipPath, size, filesAdded, Error: null, SkippedCount: filesSkipped);
         }
         catch (Exception ex)
         {
             // The archive is not deleted on this path, so an exception thrown after the zip was
             // created can leave a partial file behind.
-            return new CreateBackupResponse(false, string.Empty, 0, 0, ErrorMessage: ex.Message);
+            return new CreateBackupResponse(false, string.Empty, 0, 0, Error: ex.Message);
         }
     }
 
@@ -193,12 +193,12 @@ public sealed class BackupService : IBackupCommandHandler
         {
             if (!File.Exists(request.BackupPath))
             {
-                return new RestoreBackupResponse(false, 0, ErrorMessage: "Backup file not found.");
+                return new RestoreBackupResponse(false, 0, Error: "Backup file not found.");
             }
 
             if (string.IsNullOrWhiteSpace(request.DestinationDir))
             {
-                return new RestoreBackupResponse(false, 0, ErrorMessage: "No destination selected.");
+                return new RestoreBackupResponse(false, 0, Error: "No destination selected.");
             }
 
             Directory.CreateDirectory(request.DestinationDir);
@@ -231,11 +231,11 @@ public sealed class BackupService : IBackupCommandHandler
                 // Best-effort tidy of backup metadata; never fatal to a completed restore.
             }
 
-            return new RestoreBackupResponse(true, fileCount, ErrorMessage: null);
+            return new RestoreBackupResponse(true, fileCount, Error: null);
         }
         catch (Exception ex)
         {
-            return new RestoreBackupResponse(false, 0, ErrorMessage: ex.Message);
+            return new RestoreBackupResponse(false, 0, Error: ex.Message);
         }
     }
 

@@ -60,13 +60,13 @@ public sealed class SecurityBaselineCommandHandler : ISecurityBaselineCommandHan
             Rating: rating,
             Checks: checks,
             PassCount: checks.Count(c => c.Result == "Pass"),
-            WarningCount: checks.Count(c => c.Result == "Warning"),
+            WarnCount: checks.Count(c => c.Result == "Warning"),
             FailCount: checks.Count(c => c.Result == "Fail"),
             UnknownCount: checks.Count(c => c.Result == "Unknown"));
 
-        // PartialData reflects IsWarm on its own; it is not set when the system-info read above
+        // Warming reflects IsWarm on its own; it is not set when the system-info read above
         // threw.
         return Task.FromResult(
-            new GetSecurityBaselineResponse(baseline, PartialData: !_systemInfo.IsWarm));
+            new GetSecurityBaselineResponse(baseline, Warming: !_systemInfo.IsWarm));
     }
 }

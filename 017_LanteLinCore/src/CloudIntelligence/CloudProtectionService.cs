@@ -87,8 +87,8 @@ public sealed class CloudProtectionService : ICloudProtectionCommandHandler
             ProviderConfigured: providerConfigured,
             ProviderName: providerName,
             Capabilities: capabilities,
-            CachedVerdictCount: _cache.Count,
-            Message: message,
+            CachedEntries: _cache.Count,
+            Summary: message,
             Disclaimer: Disclaimer,
             State: state,
             ConsentGranted: _consentGranted);

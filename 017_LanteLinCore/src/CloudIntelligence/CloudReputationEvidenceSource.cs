@@ -69,11 +69,11 @@ public sealed class CloudReputationEvidenceSource : IEvidenceSource
     private static EvidenceItem Map(CloudReputation rep)
     {
         return new EvidenceItem(
-            Id: $"CloudReputation:{rep.Verdict}:{rep.Sha256}",
+            EvidenceId: $"CloudReputation:{rep.Verdict}:{rep.Sha256}",
             Source: "CloudReputation",
             Kind: $"Reputation.{rep.Verdict}",
             Subject: $"sha256:{rep.Sha256}",
-            ObservedUtc: rep.ObservedUtc,
+            TimestampUtc: rep.ObservedUtc,
             Confidence: rep.Confidence,
             Attributes: new Dictionary<string, string>(StringComparer.Ordinal)
             {

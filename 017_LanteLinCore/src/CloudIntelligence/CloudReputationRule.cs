@@ -34,13 +34,13 @@ public sealed class CloudReputationRule : IDetectionRule
                 item.Attributes.TryGetValue("provider", out var provider);
                 item.Attributes.TryGetValue("verdict", out var verdict);
                 yield return new Finding(
-                    Id: $"{RuleId}:{subject}",
-                    Rule: "CloudReputation",
+                    FindingId: $"{RuleId}:{subject}",
+                    Category: "CloudReputation",
                     Severity: severity.Value,
                     Confidence: item.Confidence,
                     Evidence: new[] { item },
-                    RecommendedAction: "Investigate",
-                    ObservedUtc: now(),
+                    Recommendation: "Investigate",
+                    TimestampUtc: now(),
                     Explanation: $"Why? Cloud reputation provider '{provider ?? "?"}' reported {verdict ?? "?"} for {subject}. "
                                + $"This ENRICHES local detection — it is advisory and never a standalone verdict. "
                                + $"Confidence: {item.Confidence}. Recommended action: Investigate.");

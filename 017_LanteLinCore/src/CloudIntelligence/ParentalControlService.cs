@@ -109,7 +109,7 @@ public sealed class ParentalControlService : IParentalControlCommandHandler
             ProviderName: active?.Name ?? "(none)",
             ProfileCount: policy.Profiles.Count,
             ActiveProfileId: policy.ActiveProfileId,
-            Detail: detail,
+            Summary: detail,
             Disclaimer: Disclaimer)));
     }
 

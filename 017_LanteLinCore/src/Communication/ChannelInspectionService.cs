@@ -83,21 +83,21 @@ public sealed class ChannelInspectionService : IChannelProtectionCommandHandler
         // The audit row is written before the response is built, so a completed scan always has a
         // matching history entry unless the append fails.
         await _audit.AppendAsync(new CommAuditEntryDto(
-            AuditId: Guid.NewGuid().ToString("N"),
-            Timestamp: DateTimeOffset.UtcNow,
+            Id: Guid.NewGuid().ToString("N"),
+            TimestampUtc: DateTimeOffset.UtcNow,
             Channel: request.Channel,
             Kind: "File",
-            Subject: name,
+            Target: name,
             Level: level,
-            Summary: summary), cancellationToken).ConfigureAwait(false);
+            Detail: summary), cancellationToken).ConfigureAwait(false);
 
         return new ScanChannelFileResponse(new ChannelFileScanResultDto(
-            Name: name,
+            FileName: name,
             Level: level,
             Outcome: v.Outcome.ToString(),
             ThreatName: v.ThreatName,
             Category: v.Category,
-            LeadEngine: v.LeadEngineId,
+            Engine: v.LeadEngineId,
             Summary: summary));
     }
 
@@ -119,20 +119,20 @@ public sealed class ChannelInspectionService : IChannelProtectionCommandHandler
                 : a.Risk == UrlRiskLevel.Medium ? EmailThreatLevel.Suspicious : EmailThreatLevel.Clean;
 
         await _audit.AppendAsync(new CommAuditEntryDto(
-            AuditId: Guid.NewGuid().ToString("N"),
-            Timestamp: DateTimeOffset.UtcNow,
+            Id: Guid.NewGuid().ToString("N"),
+            TimestampUtc: DateTimeOffset.UtcNow,
             Channel: request.Channel,
             Kind: "Link",
-            Subject: request.Url,
+            Target: request.Url,
             Level: level,
-            Summary: a.Recommendation), cancellationToken).ConfigureAwait(false);
+            Detail: a.Recommendation), cancellationToken).ConfigureAwait(false);
 
         return new CheckChannelLinkResponse(new ChannelLinkResultDto(
             Url: request.Url,
             Level: level,
             Risk: a.Risk.ToString(),
-            RecommendedAction: a.RecommendedAction.ToString(),
-            Summary: a.Recommendation));
+            Action: a.RecommendedAction.ToString(),
+            Recommendation: a.Recommendation));
     }
 
     /// <summary>
@@ -141,7 +141,7 @@ public sealed class ChannelInspectionService : IChannelProtectionCommandHandler
     public Task<GetChannelStatusResponse> GetChannelStatusAsync(
         GetChannelStatusRequest request, CancellationToken cancellationToken) =>
         Task.FromResult(new GetChannelStatusResponse(
-            Disclosure: DisclosureFor(request.Channel),
+            Coverage: DisclosureFor(request.Channel),
             Platforms: Registry(request.Channel)));
 
     /// <summary>

@@ -191,7 +191,7 @@ public sealed class EmailInspectionService : IEmailProtectionCommandHandler
         var dto = new EmailScanResultDto(
             Subject: subject,
             From: from,
-            SentAt: sent,
+            DateUtc: sent,
             Level: level,
             SpamScore: spam.Score,
             IsSpam: spam.IsSpam,
@@ -199,21 +199,21 @@ public sealed class EmailInspectionService : IEmailProtectionCommandHandler
             AttachmentCount: attResults.Count,
             MaliciousAttachments: malicious,
             UrlCount: urlResults.Count,
-            DangerousUrls: highRisk,
+            HighRiskUrls: highRisk,
             Attachments: attResults,
             Urls: urlResults,
             Summary: summary);
 
         // Written after all scanning, so a cancelled or failed inspection leaves no audit row.
         await _audit.AppendAsync(new MailAuditEntryDto(
-            AuditId: Guid.NewGuid().ToString("N"),
-            Timestamp: DateTimeOffset.UtcNow,
+            Id: Guid.NewGuid().ToString("N"),
+            TimestampUtc: DateTimeOffset.UtcNow,
             Subject: subject,
             From: from,
             Level: level,
             SpamScore: spam.Score,
             MaliciousAttachments: malicious,
-            DangerousUrls: highRisk), cancellationToken).ConfigureAwait(false);
+            HighRiskUrls: highRisk), cancellationToken).ConfigureAwait(false);
 
         return dto;
     }

@@ -66,12 +66,12 @@ public sealed class DetectionService : IDetectionCommandHandler
             var evidence = _evidence.Current();
             var findings = _findings.Current();
             var summary = new DetectionSummaryDto(
-                EvidenceActive: evidenceActive,
+                Active: evidenceActive,
                 EvidenceCount: evidence.Count,
                 SuppressedCount: _evidence.SuppressedCount,
                 RuleCount: _rules.RuleCount,
                 FindingCount: findings.Count,
-                Message: evidenceActive
+                Summary: evidenceActive
                     ? $"{evidence.Count} evidence item(s) · {findings.Count} finding(s) from {_rules.RuleCount} rule(s)."
                     : "No evidence sources active (e.g. the kernel evidence pipeline is unavailable); nothing to correlate.",
                 Disclaimer: Disclaimer);

@@ -55,7 +55,7 @@ public sealed class EvidenceCorrelationRule : IDetectionRule
                 Severity: Severity,
                 Confidence: confidence,
                 Evidence: matched,
-                RecommendedAction: "Investigate",
+                Recommendation: "Investigate",
                 TimestampUtc: now(),
                 Explanation: Explain(subject, matched, confidence));
         }

@@ -1,5 +1,3 @@
-using LanteLin.Engines.Abstractions.Firewall;
-
 namespace LanteLin.Core.Firewall;
 
 /// <summary>
@@ -68,7 +66,7 @@ public static class FirewallRecommendationEvaluator
                     FirewallRecommendationSeverity.High));
             }
 
-            if (profile.DefaultInbound == FirewallConfigurationStatus.Allow)
+            if (profile.DefaultInbound == FirewallAction.Allow)
             {
                 findings.Add(new FirewallRecommendation(
                     $"inbound-block:{profile.Profile}",

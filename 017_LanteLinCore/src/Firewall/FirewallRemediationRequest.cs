@@ -1,5 +1,3 @@
-using LanteLin.Engines.Abstractions.Firewall;
-
 namespace LanteLin.Core.Firewall;
 
 /// <summary>

@@ -75,7 +75,7 @@ public sealed class MaintenanceFinder
                 ct.ThrowIfCancellationRequested();
                 try
                 {
-                    (string sha, _) = await _hasher.HashAsync(file, ct).ConfigureAwait(false);
+                    (string sha, _, _) = await _hasher.HashAsync(file, ct).ConfigureAwait(false);
                     if (!byHash.TryGetValue(sha, out List<string>? h)) byHash[sha] = h = [];
                     h.Add(file);
                 }

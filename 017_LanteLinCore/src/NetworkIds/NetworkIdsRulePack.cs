@@ -49,12 +49,12 @@ public static class NetworkIdsRulePack
     internal static Finding Make(string ruleId, string subject, DetectionSeverity severity,
         DetectionConfidence confidence, IReadOnlyList<EvidenceItem> evidence, DateTimeOffset now, string why)
         => new Finding(
-            CorrelationId: $"{ruleId}:{subject}",
+            FindingId: $"{ruleId}:{subject}",
             Category: Category,
             Severity: severity,
             Confidence: confidence,
-            SupportingEvidence: evidence,
-            RecommendedAction: "Investigate",
-            CreatedUtc: now,
+            Evidence: evidence,
+            Recommendation: "Investigate",
+            TimestampUtc: now,
             Explanation: $"Why? Rule '{ruleId}' matched for {subject}: {why} Confidence: {confidence}. Recommended action: Investigate (advisory — no block).");
 }

@@ -46,7 +46,7 @@ public sealed class PatchCommandHandler(IPatchMonitoringService service) : IPatc
                 r.Coverage.NotTracked,
                 r.Coverage.Unknown),
             Providers: r.Providers.Select(p => new PatchProviderStatusDto(p.Provider, p.Status.ToString())).ToArray(),
-            ScannedAtUtc: r.ScannedAtUtc,
+            LastScanUtc: r.ScannedAtUtc,
             Message: r.Message);
     }
 }

@@ -63,10 +63,10 @@ public sealed class QuarantineCommandHandler : IQuarantineCommandHandler
         QuarantineNowRequest request, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(request);
-        // The request's Id names the item to isolate; the service returns a fresh vault id for it.
-        var newId = await _service
+        // The request's Id names the item to isolate; the service returns the outcome of the move.
+        var result = await _service
             .QuarantineAsync(request.Id, cancellationToken)
             .ConfigureAwait(false);
-        return new QuarantineNowResponse(newId);
+        return new QuarantineNowResponse(result);
     }
 }

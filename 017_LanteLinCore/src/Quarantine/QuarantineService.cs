@@ -114,8 +114,8 @@ public sealed class QuarantineService : IQuarantineService
             DetectedAt: candidate.DetectedAt,
             QuarantinedAt: null,
             Sha256: sha,
-            FileName: fileName,
-            FileSizeBytes: size);
+            OriginalFileName: fileName,
+            OriginalSize: size);
 
         // The Detected record is saved before any move, so the detection stays recorded even if
         // quarantining fails.

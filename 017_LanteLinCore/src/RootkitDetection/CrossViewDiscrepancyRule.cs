@@ -58,7 +58,7 @@ public sealed class CrossViewDiscrepancyRule : IDetectionRule
                 Severity: _severity,
                 Confidence: _confidence,
                 Evidence: new[] { present },
-                RecommendedAction: "Investigate",
+                Recommendation: "Investigate",
                 TimestampUtc: now(),
                 // Explanation chain — spelled out so an operator can tell a hidden
                 // kernel↔user-mode discrepancy (corroborated) from a benign user-mode-only

@@ -132,8 +132,8 @@ public sealed class ScanOrchestrator : IScanOrchestrator, IAsyncDisposable
             _status = new ScanStatus(
                 JobId: jobId,
                 State: ScanState.Running,
-                ProgressPercent: 0,
-                CurrentTarget: "Starting...",
+                PercentComplete: 0,
+                CurrentPath: "Starting...",
                 FilesScanned: 0,
                 ThreatsFound: 0,
                 StartedAt: startedAt,

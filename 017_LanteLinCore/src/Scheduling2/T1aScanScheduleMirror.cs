@@ -34,6 +34,6 @@ public static class T1aScanScheduleMirror {
             Enabled: sched.Enabled,
             LastRunUtc: null,
             LastStatus: sched.Enabled ? "Scheduled" : "Disabled",
-            NextRunAtUtc: null,
+            NextRunUtc: null,
             ReadOnly: true);
 }

@@ -34,11 +34,11 @@ public static class ServiceSettingsBinder
 
         // Effective engine profile: env override (explicit truthy/falsy token) else settings.
         var engines = new ScanEngineSelection(
-            ClamAvEnabled: ResolveFlag(EnvClamAv, validated.Engines.ClamAvEnabled, env, notes),
-            YaraLiteEnabled: ResolveFlag(EnvYara, validated.Engines.YaraLiteEnabled, env, notes),
-            NativeYaraEnabled: ResolveFlag(EnvNativeYara, validated.Engines.NativeYaraEnabled, env, notes),
-            HeuristicsEnabled: ResolveFlag(EnvHeuristics, validated.Engines.HeuristicsEnabled, env, notes),
-            AmsiEnabled: ResolveFlag(EnvAmsi, validated.Engines.AmsiEnabled, env, notes));
+            EnableClamAv: ResolveFlag(EnvClamAv, validated.Engines.ClamAvEnabled, env, notes),
+            EnableYara: ResolveFlag(EnvYara, validated.Engines.YaraLiteEnabled, env, notes),
+            EnableNativeYara: ResolveFlag(EnvNativeYara, validated.Engines.NativeYaraEnabled, env, notes),
+            EnableHeuristics: ResolveFlag(EnvHeuristics, validated.Engines.HeuristicsEnabled, env, notes),
+            EnableAmsi: ResolveFlag(EnvAmsi, validated.Engines.AmsiEnabled, env, notes));
 
         // Starting from the scan defaults keeps any option not mapped below at its built-in value
         // rather than a zero.

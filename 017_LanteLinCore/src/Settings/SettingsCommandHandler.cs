@@ -85,10 +85,10 @@ public sealed class SettingsCommandHandler : ISettingsCommandHandler
         if (request.Settings is null)
         {
             return new SaveSettingsResponse(
-                Saved: false,
-                RestoredSettings: SettingsDtoMapper.ToDto(SettingsDefaults.Create()),
+                Success: false,
+                Settings: SettingsDtoMapper.ToDto(SettingsDefaults.Create()),
                 Adjustments: Array.Empty<string>(),
-                RequiresRestart: false,
+                RestartRequired: false,
                 Error: "No settings supplied.");
         }
 
@@ -152,10 +152,10 @@ public sealed class SettingsCommandHandler : ISettingsCommandHandler
         if (parsed is null)
         {
             return new ImportSettingsResponse(
-                Imported: false,
-                ImportedSettings: SettingsDtoMapper.ToDto(SettingsDefaults.Create()),
+                Success: false,
+                Settings: SettingsDtoMapper.ToDto(SettingsDefaults.Create()),
                 Adjustments: Array.Empty<string>(),
-                RequiresRestart: false,
+                RestartRequired: false,
                 Error: "The selected file is not a valid settings document.");
         }
 

@@ -91,14 +91,14 @@ public sealed class StartupProtectionCommandHandler : IStartupProtectionCommandH
 
         var changes = result.Changes
             .Select(c => new StartupChangeDto(
-                Type: c.Type.ToString(),
+                ChangeType: c.Type.ToString(),
                 Entry: new AutostartEntryDto(c.Entry.Source.ToString(), c.Entry.Location, c.Entry.Name, c.Entry.Command),
                 PreviousCommand: c.PreviousCommand))
             .ToArray();
 
         return new StartupProtectionStatusDto(
-            EntryCount: result.Entries.Count,
-            Sources: sources,
+            TotalEntries: result.Entries.Count,
+            CountsBySource: sources,
             Changes: changes,
             BaselineState: result.BaselineState.ToString(),
             LastScanUtc: result.ScannedAtUtc,

@@ -37,8 +37,8 @@ public sealed class FileTamperFingerprinter : ITamperFingerprinter
                 return new TamperAssetFingerprint(
                     asset.Id, asset.Path, asset.Category, Exists: true,
                     Sha256: hash,
-                    SizeBytes: info.Length,
-                    LastWriteUtc: new DateTimeOffset(info.LastWriteTimeUtc, TimeSpan.Zero));
+                    Size: info.Length,
+                    ModifiedUtc: new DateTimeOffset(info.LastWriteTimeUtc, TimeSpan.Zero));
             }
 
             if (Directory.Exists(asset.Path))
@@ -53,7 +53,7 @@ public sealed class FileTamperFingerprinter : ITamperFingerprinter
         }
 
         return new TamperAssetFingerprint(asset.Id, asset.Path, asset.Category, Exists: false,
-            Sha256: null, SizeBytes: 0, LastWriteUtc: null);
+            Sha256: null, Size: 0, ModifiedUtc: null);
     }
 
     /// <summary>
@@ -70,7 +70,7 @@ public sealed class FileTamperFingerprinter : ITamperFingerprinter
             var childInfo = new FileInfo(child);
             builder.Append(Path.GetFileName(child)).Append('|').Append(childInfo.Length).Append('|')
                    .Append(childInfo.LastWriteTimeUtc.Ticks).Append('\n');
-            // SizeBytes is the sum of direct children only, never nested content. An empty
+            // Size is the sum of direct children only, never nested content. An empty
             // directory hashes the empty string and reports size 0.
             total += childInfo.Length;
         }
@@ -79,7 +79,7 @@ public sealed class FileTamperFingerprinter : ITamperFingerprinter
         return new TamperAssetFingerprint(
             asset.Id, asset.Path, asset.Category, Exists: true,
             Sha256: hash,
-            SizeBytes: total,
-            LastWriteUtc: new DateTimeOffset(dirInfo.LastWriteTimeUtc, TimeSpan.Zero));
+            Size: total,
+            ModifiedUtc: new DateTimeOffset(dirInfo.LastWriteTimeUtc, TimeSpan.Zero));
     }
 }

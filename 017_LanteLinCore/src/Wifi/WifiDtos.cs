@@ -48,7 +48,7 @@ public sealed record WifiScanData(
     WifiProviderStatus Status,
     IReadOnlyList<WifiNetwork> AvailableNetworks,
     WifiNetwork? CurrentConnection,
-    string? Message);
+    string? Message = null);
 
 /// <summary>
 /// A notable difference between two successive scans.

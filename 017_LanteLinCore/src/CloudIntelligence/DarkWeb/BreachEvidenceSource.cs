@@ -82,13 +82,13 @@ public sealed class BreachEvidenceSource : IEvidenceSource
         // The key mirrors the store key (handle and breach name), so one account/breach pair maps
         // to one evidence item.
         return new EvidenceItem(
-            key: $"DarkWeb:{e.CorrelationHandle}:{e.BreachName}",
-            source: "DarkWeb",
-            symbol: "Breach.Exposure",
-            subject: $"account:{e.CorrelationHandle}", // symbolic; never the raw email
-            observedUtc: e.ObservedUtc,
-            confidence: e.Confidence,
-            attributes: attrs);
+            EvidenceId: $"DarkWeb:{e.CorrelationHandle}:{e.BreachName}",
+            Source: "DarkWeb",
+            Kind: "Breach.Exposure",
+            Subject: $"account:{e.CorrelationHandle}", // symbolic; never the raw email
+            TimestampUtc: e.ObservedUtc,
+            Confidence: e.Confidence,
+            Attributes: attrs);
     }
 
     private void Expire()

@@ -35,14 +35,14 @@ public sealed class BreachRiskRule : IDetectionRule
                 // The finding key uses subject and breach name, so one account exposed in one
                 // breach yields one stable finding across evaluations.
                 yield return new Finding(
-                    findingKey: $"{RuleId}:{subject}:{breach}",
-                    source: "DarkWeb",
-                    severity: severity,
-                    confidence: e.Confidence,
-                    evidence: new[] { e },
-                    requiredAction: "Investigate",
-                    observedUtc: now(),
-                    explanation:
+                    FindingId: $"{RuleId}:{subject}:{breach}",
+                    Category: "DarkWeb",
+                    Severity: severity,
+                    Confidence: e.Confidence,
+                    Evidence: new[] { e },
+                    Recommendation: "Investigate",
+                    TimestampUtc: now(),
+                    Explanation:
                         $"Why? {subject} appears in breach '{breach}' ({breachDate}) exposing: {(string.IsNullOrEmpty(classes) ? "unknown data" : classes)}. " +
                         $"This is CONTEXT — it indicates credentials may be exposed; it is NOT a malware or system-compromise finding. " +
                         $"Recommended action: rotate the affected credentials and enable MFA. (Severity assessed by LanteLin.)");

@@ -46,14 +46,14 @@ namespace LanteLin.Core.CloudIntelligence.Parental
             // Port 0 with protocol "Any" blocks all outbound traffic to the address; ttlSeconds
             // passes through unchanged, so null is passed on without a TTL.
             request = new AddBlockRuleRequest(
-                RemoteIpAddress: address.ToString(),
+                RemoteAddress: address.ToString(),
                 RemotePort: 0,
                 Protocol: "Any",
                 Direction: "Outbound",
-                AddressFamily: protocol,
+                IpVersion: protocol,
                 TtlSeconds: ttlSeconds,
                 Source: "ParentalControl",
-                Reason: $"Parental policy: category '{recommendation.CategoryId}' blocked for profile '{recommendation.ProfileId}'.");
+                Note: $"Parental policy: category '{recommendation.CategoryId}' blocked for profile '{recommendation.ProfileId}'.");
 
             return true;
         }

@@ -1,4 +1,4 @@
-namespace LanteLin.Core.Authorization;
+namespace LanteLin.Contracts;
 
 /// <summary>
 /// Public projection of the CURRENT authorization state — presence and

@@ -1,0 +1,7 @@
+namespace LanteLin.Core.Licensing;
+
+/// <summary>The persistent soft salt mixed into the installation identity.</summary>
+public interface IInstallationSaltStore
+{
+    string GetOrCreateSalt();
+}

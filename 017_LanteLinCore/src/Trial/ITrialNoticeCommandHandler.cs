@@ -1,0 +1,9 @@
+using LanteLin.Contracts;
+
+namespace LanteLin.Core.Trial;
+
+/// <summary>Dismisses the notice shown when the local trial starts.</summary>
+public interface ITrialNoticeCommandHandler
+{
+    Task<AcknowledgeTrialNoticeResponse> AcknowledgeTrialNoticeAsync(AcknowledgeTrialNoticeRequest request, CancellationToken ct);
+}

@@ -1,0 +1,53 @@
+using LanteLin.Contracts;
+using LanteLin.Core.Scheduling2;
+using LanteLin.Core.Settings;
+
+namespace LanteLin.Tests.Core.Scheduling2;
+
+public sealed class SchedulerTests : IDisposable
+{
+    private readonly ScratchFolder _dir = new();
+
+    public void Dispose() => _dir.Dispose();
+
+    private static ScheduledTaskDto NewTask(ScheduleFrequency frequency, DateTimeOffset? lastRun, bool enabled = true) =>
+        new("", "Weekly report", ScheduledTaskType.Protection, "Security", frequency, 6, enabled, lastRun, "", null, false);
+
+    [Theory]
+    [InlineData(ScheduleFrequency.Daily, null, "2026-03-10T06:00:00Z")]
+    [InlineData(ScheduleFrequency.Daily, "2026-03-10T06:05:00Z", "2026-03-11T06:00:00Z")]
+    [InlineData(ScheduleFrequency.Weekly, "2026-03-05T07:00:00Z", "2026-03-12T07:00:00Z")]
+    [InlineData(ScheduleFrequency.Monthly, "2026-03-01T06:00:00Z", "2026-04-01T06:00:00Z")]
+    public void Next_run_follows_frequency_and_hour(ScheduleFrequency frequency, string? lastRun, string expected)
+    {
+        var now = DateTimeOffset.Parse("2026-03-10T04:00:00Z");
+        DateTimeOffset? last = lastRun is null ? null : DateTimeOffset.Parse(lastRun);
+
+        Assert.Equal(DateTimeOffset.Parse(expected), UnifiedSchedulerHandler.NextRun(NewTask(frequency, last), now));
+        Assert.Null(UnifiedSchedulerHandler.NextRun(NewTask(frequency, last, enabled: false), now));
+    }
+
+    [Fact]
+    public async Task Saved_task_is_listed_after_the_scan_mirror_and_run_now_records_its_status()
+    {
+        var now = DateTimeOffset.Parse("2026-03-10T08:00:00Z");
+        var store = new ScheduledTaskStore(Path.Combine(_dir.Path, "tasks.json"));
+        var handler = new UnifiedSchedulerHandler(store, new Executor(),
+            T1aScanScheduleMirror.Create(() => new ScheduledScanSettings()), () => now);
+
+        SaveScheduledTaskResponse saved = await handler.SaveTaskAsync(new SaveScheduledTaskRequest(NewTask(ScheduleFrequency.Daily, null)), CancellationToken.None);
+        RunScheduledTaskNowResponse ran = await handler.RunNowAsync(new RunScheduledTaskNowRequest(saved.Task!.Id), CancellationToken.None);
+        IReadOnlyList<ScheduledTaskDto> tasks = (await handler.GetTasksAsync(new GetScheduledTasksRequest(), CancellationToken.None)).Tasks;
+
+        Assert.True(ran.Success);
+        Assert.Equal(T1aScanScheduleMirror.TaskId, tasks[0].Id);
+        Assert.Equal(("Success", now, DateTimeOffset.Parse("2026-03-11T06:00:00Z")), (tasks[1].LastStatus, tasks[1].LastRunUtc!.Value, tasks[1].NextRunUtc!.Value));
+        Assert.False((await handler.SaveTaskAsync(new SaveScheduledTaskRequest(tasks[0]), CancellationToken.None)).Success);
+    }
+
+    private sealed class Executor : IScheduledTaskExecutor
+    {
+        public Task<(bool Success, string? Error)> RunAsync(ScheduledTaskDto task, CancellationToken cancellationToken) =>
+            Task.FromResult<(bool, string?)>((true, null));
+    }
+}
