@@ -13,10 +13,3 @@ public sealed record IpcRequest(IpcCommand Command, string? PayloadJson, string?
 /// </summary>
 public sealed record IpcResponse(bool Success, string? Error = null, string? PayloadJson = null);
 
-/// <summary>The service answered with Success = false, or with no payload.</summary>
-public sealed class IpcException : Exception
-{
-    public IpcException(string message) : base(message)
-    {
-    }
-}

@@ -1,6 +1,5 @@
 using LanteLin.Contracts;
 using LanteLin.Ipc.Client;
-using IpcException = LanteLin.Ipc.Client.IpcException;
 
 namespace LanteLin.Tests.IpcClient;
 
