@@ -1,8 +1,9 @@
 namespace LanteLin.Contracts;
 
 /// <summary>
-/// Product tier. Holds the marketing tiers (EditionName), the signed-certificate tiers (Standard, Advanced,
-/// Enterprise; New for an unrecognised one) and the catalogue tiers (Premium, Founders).
+/// Product tier. Holds the marketing tiers (EditionName), the catalogue tiers (Premium, Founders) and New for an
+/// unrecognised certificate tier. The signed-certificate names are aliases of the marketing tiers they stand for,
+/// as in CertificateEdition.
 /// </summary>
 public enum Edition
 {
@@ -14,12 +15,13 @@ public enum Edition
     TotalSecurity,
     BusinessSecurity,
     Ultimate,
-    Standard,
-    Advanced,
-    Enterprise,
     New,
     Premium,
     Founders,
+
+    Standard = HomeOffice,
+    Advanced = Business,
+    Enterprise = Corporate,
 }
 
 /// <summary>Licence state. The shell's names are aliases of the service's.</summary>

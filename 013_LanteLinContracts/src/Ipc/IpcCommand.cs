@@ -146,11 +146,9 @@ public enum IpcCommand
     DatastoreValidateSchema,
     DatastoreVerifyIntegrity,
     Deactivate,
-    DeleteBaseline,
     DeleteQuarantine,
     DeleteReportPack,
     DeleteScheduledTask,
-    DeleteSoftwareBaseline,
     DeregisterProcess,
     DismissAction,
     ExportConfiguration,
@@ -307,10 +305,8 @@ public enum IpcCommand
     RescanStartup,
     RescanTamper,
     RescanWifi,
-    ResetBaseline,
     ResetConfiguration,
     ResetSettings,
-    ResetSettingsToDefaults,
     ResetSoftwareBaseline,
     ResetStartupBaseline,
     RestartService,
@@ -373,4 +369,10 @@ public enum IpcCommand
 
     /// <summary>The client's name for <see cref="HashFile"/> (the file-hash utility).</summary>
     HashFileUtility = HashFile,
+
+    // The authorization resolver's names for the baseline and settings-reset commands the host serves.
+    DeleteBaseline = AcceptStartupBaseline,
+    ResetBaseline = ResetStartupBaseline,
+    DeleteSoftwareBaseline = AcceptSoftwareBaseline,
+    ResetSettingsToDefaults = ResetSettings,
 }

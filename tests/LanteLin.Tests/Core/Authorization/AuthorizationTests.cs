@@ -77,6 +77,7 @@ public sealed class AuthorizationTests : IDisposable
         var refused = await _gate.EvaluateAsync(addExclusion, Caller, default);
         Assert.True(refused.Rejected);
         Assert.Equal("NoToken", refused.ReasonCode);
+        Assert.Equal("NoToken", (await _gate.EvaluateAsync(new IpcRequest(IpcCommand.ResetSettings, null), Caller, default)).ReasonCode);
 
         // Entering the password for the requirement gives a one-shot token the gate accepts.
         var grant = await _handler.AuthorizeRequirementAsync(

@@ -27,6 +27,7 @@ public sealed class ActivationTests
         var ids = new FixedInstallationId();
         var provider = new SignedCertificateLicenseProvider(store, verifier, ids, () => Now);
         var service = new LicenseActivationService(provider, ids, store, verifier, "1.0.0", null, null, () => Now);
+        var features = new FeatureGate(provider, new EditionCatalog());
 
         var certificate = new CertificateV2("lic-0001", InstallationId, ProductFamily.LanteLinEndpoint,
             CertificateEdition.Business, "test-lic-1", Now.AddDays(-1), Now.AddDays(-1), Now.AddDays(365));
@@ -41,10 +42,12 @@ public sealed class ActivationTests
         Assert.False(unsigned.Ok);
         Assert.Null(store.Load());
         Assert.Equal(LicenseStatus.NotActivated, unsigned.Status!.Status);
+        Assert.Empty(features.EnabledFeatures);
 
         var imported = await service.ImportCertificateAsync(new(signedText), default);
         Assert.True(imported.Ok);
         Assert.True(imported.Status!.IsActivated);
         Assert.Equal(LicenseStatus.Active, provider.GetCurrentLicense().Status);
+        Assert.True(features.IsEnabled(FeatureId.Quarantine));
     }
 }
