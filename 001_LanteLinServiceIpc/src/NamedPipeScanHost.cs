@@ -50,6 +50,7 @@ using LanteLin.Core.ScanIntelligence;
 using LanteLin.Core.VulnAssessment;
 using LanteLin.Core.WebProtection;
 using LanteLin.Core.Wifi;
+using LanteLin.Core.Watchdog;
 
 namespace LanteLin.Service.Ipc;
 
@@ -471,10 +472,11 @@ public sealed class NamedPipeScanHost : IScanControlHost
 
     private async Task HandleClientAsync(NamedPipeServerStream server, CancellationToken ct)
     {
-        // The caller's identity is taken once, when the connection starts, and is reused for every
+        // The caller's identity is taken once, after the connection's first message (Windows can
+        // impersonate a pipe client only once a message has been read), and is reused for every
         // request on it. Off Windows it is null, and the gate and authorization handlers receive
         // null.
-        var caller = OperatingSystem.IsWindows() ? WindowsPipeCallerIdentity.Capture(server) : null;
+        AuthenticatedCallerContext? caller = null;
         try
         {
             // One connection may carry many requests in turn. Each request is read, dispatched and
@@ -490,6 +492,7 @@ public sealed class NamedPipeScanHost : IScanControlHost
                 catch (InvalidDataException) { break; }
                 // A null message means the client closed the stream cleanly at a message boundary.
                 if (raw is null) break;
+                if (caller is null && OperatingSystem.IsWindows()) caller = WindowsPipeCallerIdentity.Capture(server);
                 // Identity boundary: commands must run as the service identity. If the connection thread is not
                 // running as the service, refuse the request and close the connection before any dispatch.
                 if (!ServiceExecutionIdentityGuard.IsRunningAsService())

@@ -73,11 +73,13 @@ public sealed partial class ServiceWorker : BackgroundService
             {
                 if (!scope.runtime.EngineSelection.EnableClamAv)
                 {
-                    // The record copy with an empty "with" leaves the loaded snapshot untouched.
-                    // Only the saved copy and the rebound runtime see ClamAV turned on, while the
-                    // snapshot keeps the values as they were read from disk.
-                    var updatedSettings = scope.settingsSnapshot.Settings with { };
-                    updatedSettings.Engines = scope.settingsSnapshot.Settings.Engines with { ClamAvEnabled = true };
+                    // The record copy leaves the loaded snapshot untouched. Only the saved copy
+                    // and the rebound runtime see ClamAV turned on, while the snapshot keeps the
+                    // values as they were read from disk.
+                    var updatedSettings = scope.settingsSnapshot.Settings with
+                    {
+                        Engines = scope.settingsSnapshot.Settings.Engines with { ClamAvEnabled = true }
+                    };
                     await scope.settingsStore.SaveAsync(updatedSettings, cancellationToken);
                     // Rebinding here makes every later step that reads scope.runtime, including
                     // engine selection, the clamd supervisor and the startup report, see ClamAV as
@@ -482,9 +484,9 @@ public sealed partial class ServiceWorker : BackgroundService
         var idleProbe = new LanteLin.Core.Update.GovernedIdleProbe(
             TimeSpan.FromMinutes(5),
             scope.SampleProcessIdleTime,
-            HasScreenVisibleActivity,
-            IsSessionScreenLocked,
-            scope.IsNetworkActive);
+            IsScanActive,
+            IsClamdUpdating,
+            scope.IsUpdateInProgress);
         scope.updateOrchestrator = new LanteLin.Core.Update.UpdateOrchestrator(
             LanteLin.Core.Update.UpdateEndpoint.ManifestUrl(scope.updateProduct, scope.updateChannel),
             scope.CreateUpdateClientContext,
@@ -504,8 +506,8 @@ public sealed partial class ServiceWorker : BackgroundService
         scope.updatePersist = scope.PersistUpdateSettingsAsync;
         var updateHandler = new LanteLin.Core.Update.UpdateIpcHandler(
             scope.updateOrchestrator,
+            scope.GetProductVersion,
             scope.GetUpdateChannel,
-            scope.GetUpdateProduct,
             scope.GetUpdateAutoCheck,
             scope.ApplyUpdateSettings,
             scope.RegisterUserActivity);
@@ -609,7 +611,7 @@ public sealed partial class ServiceWorker : BackgroundService
         scope.settingsCommandHandler = new LanteLin.Core.Settings.SettingsCommandHandler(
             scope.settingsStore,
             scope.settingsSnapshot.Settings,
-            ApplySettingsAsync);
+            OnSettingsChangedAsync);
         var serviceControlHandler = new LanteLin.Core.Hosting.ServiceControlCommandHandler(
             new WindowsServiceController());
 
@@ -752,7 +754,7 @@ public sealed partial class ServiceWorker : BackgroundService
             wifiScanner,
             wifiActiveScanner,
             GetWifiMonitoringState,
-            GetWifiChanges, null, _log);
+            GetRecentWifiChanges, null, _log);
         var wifiHandler = new LanteLin.Core.Wifi.WifiCommandHandler(wifiService);
         Console.WriteLine(
             "  wi-fi scanner: ready (read-only security audit; active rescan; live monitoring " +
@@ -844,8 +846,8 @@ public sealed partial class ServiceWorker : BackgroundService
         string watchdogAuditPath = Path.Combine(
             System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),
             "LanteLin", "Watchdog", "audit.log");
-        scope.watchdogHistoryHandler = new LanteLin.Core.Tamper.WatchdogHistoryCommandHandler(
-            new LanteLin.Core.Tamper.WatchdogAuditStore(watchdogAuditPath));
+        scope.watchdogHistoryHandler = new LanteLin.Core.Watchdog.WatchdogHistoryCommandHandler(
+            new LanteLin.Core.Watchdog.WatchdogAuditStore(watchdogAuditPath));
         Console.WriteLine("  watchdog history: ready (read-only recovery log at " + watchdogAuditPath + ")");
 
         scope.sysInfoProvider = new LanteLin.Service.SystemSecurity.WindowsSystemInfoProvider();
@@ -1071,12 +1073,12 @@ public sealed partial class ServiceWorker : BackgroundService
         var healthChecks = new List<Func<CancellationToken, Task<LanteLin.Contracts.ComponentHealthDto>>>
         {
             scope.ScanEngineHealthAsync,
-            CheckPipeHealthAsync,
+            GetIpcHostHealthAsync,
             scope.RealtimeHealthAsync,
             scope.LicenseHealthAsync,
             scope.UpdateHealthAsync,
-            CheckServiceHealthAsync,
-            CheckConfigurationHealthAsync,
+            GetSchedulerHealthAsync,
+            GetReportsHealthAsync,
             scope.KernelDriverHealthAsync
         };
         Func<CancellationToken, Task<IReadOnlyDictionary<string, string>>> supportBundleSource =
@@ -1102,13 +1104,13 @@ public sealed partial class ServiceWorker : BackgroundService
 
         string mailDir = Path.Combine(productDataRoot, "Mail");
         var emailProtection = new LanteLin.Core.Communication.EmailInspectionService(
-            ScanEmailAttachmentAsync,
+            ScanItemAsync,
             urlAssessment,
             new LanteLin.Core.Communication.JsonMailAuditStore(Path.Combine(mailDir, "mail-audit.jsonl")),
             Path.Combine(mailDir, "temp"));
         Console.WriteLine("  email protection: ready (attachment + URL scan + heuristic spam; local, no send)");
         var channelProtection = new LanteLin.Core.Communication.ChannelInspectionService(
-            ScanChannelFileAsync,
+            ScanPathAsync,
             urlAssessment,
             new LanteLin.Core.Communication.JsonChannelAuditStore(
                 Path.Combine(productDataRoot, "Communication", "channel-audit.jsonl")));
@@ -1163,7 +1165,7 @@ public sealed partial class ServiceWorker : BackgroundService
             new LanteLin.Service.Drivers.KernelActivationAuthority(),
             new LanteLin.Service.Drivers.SettingsKernelActivationIntent(scope.GetCurrentSettings),
             null,
-            LogKernelLifecycle);
+            WriteStatusLine);
         // The lifecycle is evaluated for the service-start trigger before its status is read, so
         // the logged state reflects this start.
         kernelLifecycle.Evaluate(LanteLin.Service.Drivers.LifecycleTrigger.ServiceStart);
@@ -1302,7 +1304,7 @@ public sealed partial class ServiceWorker : BackgroundService
 
         scope.preventionAuditLog = Path.Combine(preventionDir, "audit.log");
         Action<string> preventionAudit = scope.AppendPreventionAudit;
-        Func<IEnumerable<string>> extraCidrs = GetExtraAllowlistCidrs;
+        Func<IEnumerable<string>> extraCidrs = GetLocalNetworkServerAddresses;
         var preventionSettings = scope.settingsSnapshot.Settings.NetworkPrevention;
         Action<LanteLin.Contracts.NetworkPreventionSnapshot> preventionSnapshotChanged =
             scope.OnPreventionSnapshotChanged;
@@ -1338,7 +1340,7 @@ public sealed partial class ServiceWorker : BackgroundService
         var parentalPolicy = new LanteLin.Core.CloudIntelligence.Parental.ParentalPolicyStore(
             Path.Combine(productDataRoot, "Parental", "policy.json"));
         var parentalPlanner = new LanteLin.Core.CloudIntelligence.Parental.ParentalControlPlanner(null);
-        scope.parentalHandler = new LanteLin.Core.CloudIntelligence.Parental.ParentalControlService(
+        scope.parentalHandler = new LanteLin.Core.CloudIntelligence.ParentalControlService(
             parentalPolicy, categoryIntelligence, categoryEvidence, parentalPlanner,
             scope.networkPreventionHandler, categoryProviders, categoryOptions);
         scope.parentalFindingsHandler = new LanteLin.Core.Detection.DetectionService(

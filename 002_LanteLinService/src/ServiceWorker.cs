@@ -170,7 +170,7 @@ public sealed partial class ServiceWorker : BackgroundService
         }
     }
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    private async Task RunUntilStoppedAsync(CancellationToken stoppingToken)
     {
         // Waits until stop is requested; the real work is started and torn down elsewhere, and
         // this only keeps the hosted service alive.
@@ -195,7 +195,7 @@ public sealed partial class ServiceWorker : BackgroundService
         _clamdSupervisor?.IsUpdating;
 
     private Task OnSettingsChangedAsync(AppSettings s, CancellationToken ct) =>
-        ApplyLiveSettingsAsync(s);
+        ApplyAppSettingsAsync(s, ct);
 
     private bool IsStartupMonitorActive() =>
         _startupMonitor?.IsActive ?? false;

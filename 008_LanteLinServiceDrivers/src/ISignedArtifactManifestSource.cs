@@ -10,7 +10,7 @@ namespace LanteLin.Service.Drivers
     /// </summary>
     public interface IKernelServiceController
     {
-        (KernelServiceConfig config, DriverReasonCode reason) QueryConfig(string serviceName);
+        (KernelServiceConfig? config, DriverReasonCode reason) QueryConfig(string serviceName);
         (KernelServiceRunState state, DriverReasonCode reason) QueryState(string serviceName);
         /// <summary>
         /// Start and Stop report a reason code, which is Ok on success.

@@ -136,14 +136,6 @@ public static class ServiceBinaryPath
 }
 
 /// <summary>
-/// Indica si se ha solicitado la activacion del driver de kernel.
-/// </summary>
-public interface IKernelActivationIntent
-{
-    bool IsActivationRequested();
-}
-
-/// <summary>
 /// Lee la intencion de activacion persistida en la configuracion
 /// (AppSettings.KernelDriver.ActivationRequested).
 /// </summary>

@@ -330,7 +330,7 @@ public sealed partial class KernelDriverLifecycle : IKernelEvidenceLossReporter,
         {
             _revalidationTicks++;
             var availability = _client.GetAvailability();
-            if (availability != KernelAvailability.Available)
+            if (availability != KernelDriverAvailability.Available)
             {
                 return Lose(DriverReasonCode.DeviceNotPresent);
             }
@@ -341,7 +341,7 @@ public sealed partial class KernelDriverLifecycle : IKernelEvidenceLossReporter,
             }
             // Both Process and Image callbacks must be registered; Registry alone or either one
             // missing counts as lost capability.
-            if ((stats.Value.CallbackRegistered & (KernelCallbackMask.Process | KernelCallbackMask.Image)) != (KernelCallbackMask.Process | KernelCallbackMask.Image))
+            if ((stats.Value.CallbackRegistered & (KernelIoctl.CallbackProcess | KernelIoctl.CallbackImage)) != (KernelIoctl.CallbackProcess | KernelIoctl.CallbackImage))
             {
                 return Lose(DriverReasonCode.CapabilityMissing);
             }
@@ -352,7 +352,7 @@ public sealed partial class KernelDriverLifecycle : IKernelEvidenceLossReporter,
                 return Lose(DriverReasonCode.HealthUnhealthy); // Queue invariant violated.
             }
             var health = _client.GetHealth();
-            if (health is null || health.Value.State != KernelHealthStates.Healthy)
+            if (health is null || health.Value.State != KernelIoctl.StateHealthy)
             {
                 return Lose(DriverReasonCode.HealthUnhealthy);
             }
@@ -400,9 +400,9 @@ public sealed partial class KernelDriverLifecycle : IKernelEvidenceLossReporter,
     {
         var stats = _client.GetEventStats();
         if (stats is null) return false;
-        if ((stats.Value.CallbackRegistered & (KernelCallbackMask.Process | KernelCallbackMask.Image)) != (KernelCallbackMask.Process | KernelCallbackMask.Image)) return false;
+        if ((stats.Value.CallbackRegistered & (KernelIoctl.CallbackProcess | KernelIoctl.CallbackImage)) != (KernelIoctl.CallbackProcess | KernelIoctl.CallbackImage)) return false;
         var health = _client.GetHealth();
-        return health is not null && health.Value.State == KernelHealthStates.Healthy;
+        return health is not null && health.Value.State == KernelIoctl.StateHealthy;
     }
 
     private void DisarmBestEffort()
@@ -545,7 +545,7 @@ public sealed partial class KernelDriverLifecycle : IKernelEvidenceLossReporter,
             // fresh at any age.
             bool fresh = _time.GetUtcNow() - _lastTransitionUtc <= StalenessWindow && !inconsistent;
             return new DriverStatusDto(
-                ServiceName: "LanteLin.Kernel",
+                Driver: "LanteLin.Kernel",
                 PackageState: DriverPackageState.Unknown,
                 ScmState: _scmState,
                 RuntimeState: _state,
@@ -554,18 +554,18 @@ public sealed partial class KernelDriverLifecycle : IKernelEvidenceLossReporter,
                 IdentityEstablished: _identityEstablished,
                 CapabilityEstablished: _capabilityEstablished,
                 ActivationRequested: requested,
-                ActivationReason: DriverReasonCodes.Name(active ? DriverReasonCode.Ok : activationReason),
+                ActivationAuthorityOutcome: DriverReasonCodes.Name(active ? DriverReasonCode.Ok : activationReason),
                 EvidenceAuthorized: granted,
-                Fresh: fresh,
+                IsCurrent: fresh,
                 Sequence: _sequence,
-                DriverVersion: _driverVersion,
+                DriverVersion: _driverVersion ?? string.Empty,
                 AbiVersion: _abiVersion,
-                SignerAuthority: _signerAuthority,
+                SignerAuthority: _signerAuthority ?? string.Empty,
                 ConsecutiveFailures: _consecutiveFailures,
-                CircuitBreakerHeld: _held,
-                LastTransitionUtc: _lastTransitionUtc,
-                Steps: _steps.ToList(),
-                GateState: _gateState);
+                Held: _held,
+                LastEvaluatedUtc: _lastTransitionUtc,
+                GateSteps: _steps.ToList(),
+                GateEvaluationState: _gateState);
         }
     }
 

@@ -32,7 +32,7 @@ public sealed record KernelEventCapability(
     /// Each flag tests one bit of the mask, so a mask carrying other bits still reports the known
     /// callbacks independently.
     /// </summary>
-    public bool ProcessCallback => (CallbackMask & KernelCallbackMask.Process) != 0;
-    public bool ImageCallback => (CallbackMask & KernelCallbackMask.Image) != 0;
-    public bool RegistryCallback => (CallbackMask & KernelCallbackMask.Registry) != 0;
+    public bool ProcessCallback => (CallbackMask & KernelIoctl.CallbackProcess) != 0;
+    public bool ImageCallback => (CallbackMask & KernelIoctl.CallbackImage) != 0;
+    public bool RegistryCallback => (CallbackMask & KernelIoctl.CallbackRegistry) != 0;
 }

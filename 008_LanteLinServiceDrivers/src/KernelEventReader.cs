@@ -83,10 +83,10 @@ public sealed class KernelEventReader : IKernelEventReader
     /// </summary>
     private static KernelEventKind MapKind(uint wireKind) => wireKind switch
     {
-        (uint)KernelEventWireKind.ProcessCreate => KernelEventKind.ProcessCreate,
-        (uint)KernelEventWireKind.ProcessExit => KernelEventKind.ProcessExit,
-        (uint)KernelEventWireKind.ImageLoad => KernelEventKind.ImageLoad,
-        (uint)KernelEventWireKind.RegistryOp => KernelEventKind.RegistryOp,
+        KernelIoctl.EventKindProcessCreate => KernelEventKind.ProcessCreate,
+        KernelIoctl.EventKindProcessExit => KernelEventKind.ProcessExit,
+        KernelIoctl.EventKindImageLoad => KernelEventKind.ImageLoad,
+        KernelIoctl.EventKindRegistry => KernelEventKind.RegistryOp,
         _ => KernelEventKind.Unknown,
     };
 }

@@ -97,11 +97,11 @@ public sealed class KernelEvidenceAdapter : IEvidenceSource
         DetectionConfidence confidence,
         Dictionary<string, string> attrs)
         => new(
-            Id: "Kernel:" + kind + ":" + subject,
+            EvidenceId: "Kernel:" + kind + ":" + subject,
             Source: "Kernel",
             Kind: kind,
             Subject: subject,
-            ObservedAt: ts,
+            TimestampUtc: ts,
             Confidence: confidence,
             Attributes: attrs);
 }

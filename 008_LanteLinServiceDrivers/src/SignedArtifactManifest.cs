@@ -30,5 +30,8 @@ namespace LanteLin.Service.Drivers
         EnvironmentChanged,
         PackageChanged,
         ExplicitRetry,
+        /// <summary>The operator's START: the explicit retry that clears the breaker and hold.</summary>
+        Start = ExplicitRetry,
+        LiveIntentChanged = IntentChanged,
     }
 }

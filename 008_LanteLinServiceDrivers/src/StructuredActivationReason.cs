@@ -37,6 +37,9 @@ namespace LanteLin.Service.Drivers
         ActivationReadbackFailed,
         CircuitBreakerHold,
         NotApplicable,
+        IdentityNameMismatch,
+        IdentitySignerMissing,
+        SafetyDrivenDeactivation,
     }
 
     /// <summary>

@@ -10,6 +10,11 @@ public enum SimpleEvidence
     Healthy,
     Unhealthy,
     Unknown,
+    // The names the Simple view models use for the same values.
+    Problem = Unhealthy,
+    Concern = Unhealthy,
+    Satisfied = Healthy,
+    Unavailable = Reaching,
 }
 
 /// <summary>The overall readiness verdict derived from the mandatory evidence.</summary>
@@ -19,6 +24,8 @@ public enum SimpleVerdict
     Protected,
     NeedsAttention,
     Unestablished,
+    AttentionNeeded = NeedsAttention,
+    Unknown = Checking,
 }
 
 /// <summary>The mandatory prerequisites of protection, one per verdict input.</summary>
@@ -27,6 +34,8 @@ public enum SimpleMandatory
     Service,
     RealtimeMonitoring,
     VerdictCapability,
+    Monitor = RealtimeMonitoring,
+    MalwareEngine = VerdictCapability,
 }
 
 /// <summary>Non-mandatory concerns; the declaration order is the display order.</summary>
@@ -36,4 +45,7 @@ public enum SimpleConcern
     WindowsFirewall,
     DefinitionsOutdated,
     SystemExploitMitigations,
+    SelfProtection = TamperPosture,
+    FirewallPolicyPresence = WindowsFirewall,
+    DefinitionsFreshness = DefinitionsOutdated,
 }

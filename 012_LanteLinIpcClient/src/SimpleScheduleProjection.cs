@@ -20,6 +20,10 @@ public enum SimpleScheduleState
     /// <summary>Read succeeded and the protection task is disabled — scheduled protection
     /// genuinely stopped. Only supplied when the observation actually succeeded.</summary>
     NoneScheduled,
+
+    // The names the Simple protection view model reads.
+    Scheduled = NextRun,
+    Disabled = NoneScheduled,
 }
 
 /// <summary>
@@ -80,7 +84,7 @@ public sealed class SimpleScheduleProjection
         // task that is present and disabled proves scheduling stopped.
         if (tasks == null) return SimpleSchedule.Unread;
 
-        var protection = tasks.FirstOrDefault(t => t.Type == ScheduledTaskType.DailyProtectionScan);
+        var protection = tasks.FirstOrDefault(t => t.Type == ScheduledTaskType.Scan);
         if (protection == null) return SimpleSchedule.Unread;
 
         if (protection.Enabled && protection.NextRunUtc is { } next)

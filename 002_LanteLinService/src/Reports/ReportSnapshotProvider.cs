@@ -354,7 +354,7 @@ public sealed class ReportSnapshotProvider : IReportSnapshotProvider
             var tl = _timeline();
             if (tl != null)
             {
-                var resp = await tl.GetTimelineAsync(new GetSecurityTimelineRequest(Take: 100), ct).ConfigureAwait(false);
+                var resp = await tl.GetTimelineAsync(new GetSecurityTimelineRequest(Max: 100), ct).ConfigureAwait(false);
                 foreach (var e in resp.Events)
                     rows.Add(new ReportRowDto($"{e.TimestampUtc:yyyy-MM-dd HH:mm} [{e.Severity}] {e.Category}", e.Title + " — " + e.Detail));
             }
@@ -673,7 +673,7 @@ public sealed class ReportSnapshotProvider : IReportSnapshotProvider
             var hx = _networkEvidence();
             if (hx != null)
             {
-                var resp = await hx.GetNetworkEvidenceAsync(new GetNetworkEvidenceRequest(Take: 50), ct).ConfigureAwait(false);
+                var resp = await hx.GetNetworkEvidenceAsync(new GetNetworkEvidenceRequest(RecentLimit: 50), ct).ConfigureAwait(false);
                 var s = resp.Snapshot;
                 posture.Add(new ReportRowDto("Status", s.Available ? "Observing (WFP, observe-only)" : "Not running"));
                 posture.Add(new ReportRowDto("Registered layers", s.RegisteredLayers.Count > 0 ? string.Join(", ", s.RegisteredLayers) : "—"));

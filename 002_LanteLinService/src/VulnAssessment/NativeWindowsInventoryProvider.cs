@@ -42,12 +42,12 @@ public sealed class NativeWindowsInventoryProvider : IInventoryProvider
         try { CollectBrowsers(browsers, software); } catch { errors++; }
 
         var inventory = new SystemInventory(
-            OsFamily: os,
+            OsCaption: os,
             OsVersion: build,
-            OsVersionCode: osVersion,
+            OsBuild: osVersion,
             Software: DedupeSoftware(software),
             Browsers: DedupeBrowsers(browsers),
-            Capabilities: Array.Empty<string>(),
+            InstalledUpdates: Array.Empty<string>(),
             Packages: Array.Empty<InstalledPackage>());
 
         // Error only when neither the OS nor any software was found. Partial failures give

@@ -145,12 +145,12 @@ public sealed class WindowsWifiScanner : IWifiScanner
                     net.bSecurityEnabled != 0);
 
                 results.Add(new WifiNetwork(
-                    SsidLabel: ssid,
+                    Ssid: ssid,
                     Bssid: null,
                     Security: security,
                     SignalQuality: (int)net.wlanSignalQuality,
-                    IsConnected: (net.dwFlags & FlagConnected) != 0,
-                    IsHiddenSsid: hidden));
+                    Connected: (net.dwFlags & FlagConnected) != 0,
+                    Hidden: hidden));
             }
         }
         finally
@@ -189,12 +189,12 @@ public sealed class WindowsWifiScanner : IWifiScanner
             var bssid = FormatBssid(attrs.wlanAssociationAttributes.dot11Bssid);
 
             return new WifiNetwork(
-                SsidLabel: ssid,
+                Ssid: ssid,
                 Bssid: bssid,
                 Security: security,
                 SignalQuality: (int)attrs.wlanAssociationAttributes.wlanSignalQuality,
-                IsConnected: true,
-                IsHiddenSsid: hidden);
+                Connected: true,
+                Hidden: hidden);
         }
         finally
         {
