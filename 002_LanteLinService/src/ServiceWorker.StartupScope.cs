@@ -180,7 +180,7 @@ public sealed partial class ServiceWorker
         {
             var response = await scanHandler.StartScanAsync(
                 new StartScanRequest(new ScanRequest(ScanType.Removable, driveRoot)), cancellationToken).ConfigureAwait(false);
-            Worker._log.Info($"[Usb] Scan on insert of {driveRoot}: job {response.Status.JobId}.");
+            Worker._log.Info($"[Usb] Scan on insert of {driveRoot}: job {response.JobId}.");
         }
 
         // ── Late-bound handler getters (report snapshot provider) ───────────────

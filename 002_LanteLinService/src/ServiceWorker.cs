@@ -188,6 +188,57 @@ public sealed partial class ServiceWorker : BackgroundService
     public override Task StopAsync(CancellationToken cancellationToken) =>
         LanteLin.Core.Hosting.ShutdownLifecycleLog.BracketAsync(_log, () => StopCoreAsync(cancellationToken));
 
+    /// <summary>
+    /// Tears down what the composition root built, the pipe first so no request reaches a part
+    /// being torn down, each part on its own so one failure cannot keep the rest running; then
+    /// lets the host stop, which cancels the token RunUntilStoppedAsync waits on.
+    /// </summary>
+    private async Task StopCoreAsync(CancellationToken cancellationToken)
+    {
+        Console.WriteLine("LanteLin service stopping.");
+        if (_host is not null)
+        {
+            try { await _host.StopAsync(cancellationToken).ConfigureAwait(false); }
+            catch (Exception ex) { _log.Warn($"[Shutdown] IPC host stop failed: {ex.Message}"); }
+        }
+
+        var parts = new (string Name, object? Part)[]
+        {
+            ("update timer", _updateCheckTimer), ("prevention heartbeat", _preventionHeartbeatTimer),
+            ("scheduled scan", _scheduledScanService), ("unified scheduler", _unifiedScheduler),
+            ("usb monitor", _usbMonitor), ("wifi monitor", _wifiMonitor), ("startup monitor", _startupMonitor),
+            ("real-time consumer", _realtimeConsumer), ("real-time monitor", _realtimeMonitor),
+            ("real-time orchestrator", _realtimeOrchestrator), ("scan orchestrator", _orchestrator),
+            ("kernel lifecycle", _kernelLifecycle), ("clamd supervisor", _clamdSupervisor),
+            ("native yara host", _nativeYaraClient), ("amsi", _amsiScanner),
+            ("vulnerability http", _vulnHttpClient), ("rdap http", _rdapHttpClient),
+            ("cloud http", _cloudHttpClient), ("license http", _licenseHttpClient),
+        };
+        foreach (var (name, part) in parts)
+        {
+            try
+            {
+                if (part is IAsyncDisposable asyncDisposable) await asyncDisposable.DisposeAsync().ConfigureAwait(false);
+                else if (part is IDisposable disposable) disposable.Dispose();
+            }
+            catch (Exception ex)
+            {
+                _log.Warn($"[Shutdown] {name} teardown failed: {ex.Message}");
+            }
+        }
+
+        await base.StopAsync(cancellationToken).ConfigureAwait(false);
+        Console.WriteLine("LanteLin service stopped.");
+    }
+
+    private void LogTrialEvent(string message) => _log.Info("[Trial] " + message);
+
+    /// <summary>
+    /// The settings carry no install policy, so a verified update is staged and waits for the
+    /// user's approval (ApproveUpdate) rather than installing by itself.
+    /// </summary>
+    private static LanteLin.Core.Update.UpdatePolicy GetUpdatePolicy() => LanteLin.Core.Update.UpdatePolicy.Notify;
+
     private bool? IsScanActive() =>
         _orchestrator?.IsScanActive;
 
