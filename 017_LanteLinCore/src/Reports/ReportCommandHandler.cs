@@ -38,7 +38,9 @@ public sealed class ReportCommandHandler : IReportCommandHandler
         var snapshot = await _provider.BuildAsync(request.Kind, _nowUtc(), cancellationToken).ConfigureAwait(false);
         var content = ReportRenderer.Render(snapshot, request.Format);
         // File name and content come from the same snapshot and format, so they always match.
-        return new GenerateReportResponse(ReportRenderer.FileName(snapshot, request.Format), content, snapshot);
+        var fileName = ReportRenderer.FileName(snapshot, request.Format);
+        _history.Append(new ReportHistoryItemDto(snapshot.GeneratedUtc, snapshot.Kind, request.Format.ToString(), fileName));
+        return new GenerateReportResponse(fileName, content, snapshot);
     }
 
     public Task<GetReportScheduleResponse> GetScheduleAsync(GetReportScheduleRequest request, CancellationToken cancellationToken)

@@ -16,14 +16,16 @@ public sealed class ReportRenderingTests : IDisposable
     [InlineData(ReportFormat.Json, ".json", "\"Value\": \"Off, \\u0022public\\u0022\"")]
     public async Task Each_format_renders_the_snapshot(ReportFormat format, string extension, string expected)
     {
+        var history = new ReportHistoryStore(Path.Combine(_dir.Path, "history.log"));
         var handler = new ReportCommandHandler(new FixedSnapshot(),
-            new ReportScheduleStore(Path.Combine(_dir.Path, "schedule.json")),
-            new ReportHistoryStore(Path.Combine(_dir.Path, "history.log")));
+            new ReportScheduleStore(Path.Combine(_dir.Path, "schedule.json")), history);
 
         GenerateReportResponse r = await handler.GenerateAsync(new GenerateReportRequest(ReportKind.Security, format), CancellationToken.None);
 
         Assert.Equal("LanteLin-Security-20260102-030405" + extension, r.FileName);
         Assert.Contains(expected, r.Content);
+        // Each generated report is listed in the history the Reports screen reads.
+        Assert.Equal(r.FileName, Assert.Single(history.Read(10)).FilePath);
     }
 
     private sealed class FixedSnapshot : IReportSnapshotProvider
