@@ -27,6 +27,7 @@ internal static class MaintenanceWalker
 
                 foreach (var f in Directory.EnumerateFiles(dir))
                 {
+                    if (!RegularFile.Is(f)) continue;
                     list.Add(f);
                     // Stops as soon as maxFiles paths have been collected. Truncated is set even
                     // when the limit is hit exactly on the last file.
