@@ -79,6 +79,19 @@ public sealed class UrlAssessmentTests : IDisposable
         Assert.Equal(LanteLin.Core.WebProtection.Rdap.RdapUrlProvider.NewDomainCode, Assert.Single(r.Findings).Code);
     }
 
+    [Fact]
+    public async Task Shipped_lists_split_multi_label_suffixes_and_flag_dynamic_dns()
+    {
+        // The providers as the service builds them: the embedded public suffix list and warninglists.
+        var provider = new WarninglistUrlProvider();
+
+        Assert.Equal("shop.co.uk", PublicSuffixList.Bundled.Lookup("www.shop.co.uk").RegistrableDomain);
+        UrlProviderResult dyn = await provider.EvaluateAsync(UrlParser.Parse("https://login.duckdns.org/"), CancellationToken.None);
+        Assert.Equal(WarninglistUrlProvider.DynamicDnsCode, Assert.Single(dyn.Findings).Code);
+        UrlProviderResult good = await provider.EvaluateAsync(UrlParser.Parse("https://docs.github.com/"), CancellationToken.None);
+        Assert.Equal(WarninglistUrlProvider.KnownGoodCode, Assert.Single(good.Findings).Code);
+    }
+
     private sealed class FixedRdap(DateTimeOffset created) : IRdapClient
     {
         public Task<RdapDomainInfo> LookupAsync(string registrableDomain, CancellationToken cancellationToken) =>
