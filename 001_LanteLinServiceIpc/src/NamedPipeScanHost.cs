@@ -387,6 +387,24 @@ public sealed class NamedPipeScanHost : IScanControlHost
             "this machine; find and remove it.", null);
     }
 
+    /// <summary>Deletes the Unix socket behind the pipe name when connecting to it is refused (no process serves it).</summary>
+    private bool TryRemoveStaleSocket()
+    {
+        var path = Path.IsPathRooted(_pipeName) ? _pipeName : Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + _pipeName);
+        try
+        {
+            using var probe = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.Unix,
+                System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Unspecified);
+            probe.Connect(new System.Net.Sockets.UnixDomainSocketEndPoint(path));
+            return false;
+        }
+        catch (System.Net.Sockets.SocketException ex) when (ex.SocketErrorCode == System.Net.Sockets.SocketError.ConnectionRefused)
+        {
+            try { File.Delete(path); return true; } catch { return false; }
+        }
+        catch { return false; }
+    }
+
     private async Task AcceptLoopAsync(CancellationToken ct)
     {
         // This list holds the client tasks, so shutdown can wait for connections that are still in
@@ -406,6 +424,9 @@ public sealed class NamedPipeScanHost : IScanControlHost
                 // The name is still held (by us mid-handoff or by another process).
                 if (claimExclusive)
                 {
+                    // Off Windows the pipe is a socket file, which a killed process leaves behind:
+                    // one that nobody listens on is removed and the claim retried at once.
+                    if (!OperatingSystem.IsWindows() && TryRemoveStaleSocket()) continue;
                     // Failing to claim the name with no live instance means another process holds
                     // it. This is the only path that logs, and it retries after one second.
                     NotePipeNameHeldByAnotherProcess();

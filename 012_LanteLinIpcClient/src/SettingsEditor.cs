@@ -36,6 +36,7 @@ public sealed class SettingsEditor
     public string ScheduledCustomPath { get; set; } = string.Empty;
     public bool ScheduledRunOnlyWhenIdle { get; set; }
     public bool RdapEnabled { get; set; }
+    public bool KernelActivationRequested { get; set; }
 
     /// <summary>
     /// Only Load sets this, so a fresh editor refuses to save defaults it never received from the
@@ -72,6 +73,7 @@ public sealed class SettingsEditor
         ScheduledCustomPath = dto.ScheduledCustomPath ?? string.Empty;
         ScheduledRunOnlyWhenIdle = dto.ScheduledRunOnlyWhenIdle;
         RdapEnabled = dto.RdapEnabled;
+        KernelActivationRequested = dto.KernelActivationRequested;
         HasObservedSettings = true;
     }
 
@@ -114,7 +116,7 @@ public sealed class SettingsEditor
             ScheduledRunOnlyWhenIdle,
             RdapEnabled,
             AmsiEnabled,
-            false);
+            KernelActivationRequested);
     }
 
     /// <summary>

@@ -39,6 +39,8 @@ public sealed class ServiceStartFixture : IAsyncLifetime
         Directory.CreateDirectory(Path.Combine(HomeDir, ".config"));
         Directory.CreateDirectory(Path.Combine(HomeDir, ".local", "share"));
         _sharedDataCreated = !Directory.Exists(SharedDataDir);
+        // The pipe socket a killed service leaves behind: the service must still claim its name.
+        LeaveStaleSocket(PipePath);
         _process = Start();
         _process.OutputDataReceived += (_, e) => { if (e.Data is not null) lock (_output) _output.AppendLine(e.Data); };
         _process.ErrorDataReceived += (_, e) => { if (e.Data is not null) lock (_output) _output.AppendLine(e.Data); };
@@ -123,6 +125,27 @@ public sealed class ServiceStartFixture : IAsyncLifetime
 
     [DllImport("libc", SetLastError = true)]
     private static extern int kill(int pid, int sig);
+
+    // .NET's Socket unlinks its file on close, as a dying process does not: bind and close through libc.
+    private static void LeaveStaleSocket(string path)
+    {
+        var address = new byte[110];
+        address[0] = 1; // AF_UNIX (sa_family, little-endian)
+        Encoding.UTF8.GetBytes(path).CopyTo(address, 2);
+        int fd = socket(1, 1, 0); // AF_UNIX, SOCK_STREAM
+        if (fd < 0 || bind(fd, address, address.Length) != 0)
+            throw new InvalidOperationException("Could not leave a stale socket at " + path);
+        close(fd);
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int socket(int domain, int type, int protocol);
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int bind(int fd, byte[] address, int length);
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int close(int fd);
 }
 
 [CollectionDefinition(Name)]
