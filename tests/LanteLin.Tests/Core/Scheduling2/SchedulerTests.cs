@@ -45,6 +45,24 @@ public sealed class SchedulerTests : IDisposable
         Assert.False((await handler.SaveTaskAsync(new SaveScheduledTaskRequest(tasks[0]), CancellationToken.None)).Success);
     }
 
+    [Fact]
+    public async Task Scheduler_loop_runs_a_due_task_and_records_its_status()
+    {
+        var now = DateTimeOffset.Parse("2026-03-10T08:00:00Z");
+        var store = new ScheduledTaskStore(Path.Combine(_dir.Path, "tasks.json"));
+        var handler = new UnifiedSchedulerHandler(store, new Executor(),
+            T1aScanScheduleMirror.Create(() => new ScheduledScanSettings()), () => now);
+        string id = (await handler.SaveTaskAsync(new SaveScheduledTaskRequest(NewTask(ScheduleFrequency.Daily, null)), CancellationToken.None)).Task!.Id;
+
+        await using (var loop = new UnifiedSchedulerService(store, new Executor(), TimeSpan.FromHours(1), () => now))
+        {
+            loop.Start();
+            for (var i = 0; i < 100 && store.Get(id)!.LastRunUtc is null; i++) await Task.Delay(50);
+        }
+
+        Assert.Equal(("Success", now), (store.Get(id)!.LastStatus, store.Get(id)!.LastRunUtc!.Value));
+    }
+
     private sealed class Executor : IScheduledTaskExecutor
     {
         public Task<(bool Success, string? Error)> RunAsync(ScheduledTaskDto task, CancellationToken cancellationToken) =>
