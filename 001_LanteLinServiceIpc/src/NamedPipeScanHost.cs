@@ -495,8 +495,7 @@ public sealed class NamedPipeScanHost : IScanControlHost
     {
         // The caller's identity is taken once, after the connection's first message (Windows can
         // impersonate a pipe client only once a message has been read), and is reused for every
-        // request on it. Off Windows it is null, and the gate and authorization handlers receive
-        // null.
+        // request on it. Off Windows it is the socket peer's credentials.
         AuthenticatedCallerContext? caller = null;
         try
         {
@@ -513,7 +512,8 @@ public sealed class NamedPipeScanHost : IScanControlHost
                 catch (InvalidDataException) { break; }
                 // A null message means the client closed the stream cleanly at a message boundary.
                 if (raw is null) break;
-                if (caller is null && OperatingSystem.IsWindows()) caller = WindowsPipeCallerIdentity.Capture(server);
+                if (caller is null)
+                    caller = OperatingSystem.IsWindows() ? WindowsPipeCallerIdentity.Capture(server) : UnixPeerCallerIdentity.Capture(server);
                 // Identity boundary: commands must run as the service identity. If the connection thread is not
                 // running as the service, refuse the request and close the connection before any dispatch.
                 if (!ServiceExecutionIdentityGuard.IsRunningAsService())

@@ -121,42 +121,51 @@ public sealed class ControlJobTests(ServiceStartFixture service)
     }
 
     [Fact]
-    public async Task J26_a_configured_password_gates_protected_commands_and_no_caller_can_pass()
+    public async Task J26_a_password_set_through_the_pipe_gates_protected_commands_until_authorized()
     {
         await using var client = service.CreateClient();
-        var verifier = new AuthorizationVerifier(new JsonAuthorizationStore(UserDataFile("authorization.json")));
+        var folder = Path.Combine(service.Root, "j26-excluded");
+        var payload = IpcJson.Serialize(new AddExclusionRequest(ExclusionKind.Path, folder, ExclusionReason.UserAccepted, "j26"));
+        var otherPayload = IpcJson.Serialize(new AddExclusionRequest(ExclusionKind.Path, folder + "-other", ExclusionReason.UserAccepted, "j26"));
 
-        var unprotected = await client.GetAuthorizationStatusAsync(None);
-        // Off Windows the host captures no caller identity, so the pipe can't set a password.
-        var configure = await client.ConfigureAuthorizationPasswordAsync("Correct-Horse-42", None);
-        var adminReset = await client.AdminResetAuthorizationAsync(None);
-        // Set it the way the service's own verifier stores it, then reach the gate.
-        verifier.SetPassword("Correct-Horse-42", null);
+        Assert.False((await client.ConfigureAuthorizationPasswordAsync("short", None)).Success);
+        Assert.True((await client.ConfigureAuthorizationPasswordAsync("Correct-Horse-42", None)).Success);
+        string? ruleId = null;
         try
         {
-            var configured = (await client.GetAuthorizationStatusAsync(None)).Status;
-            var change = await client.ChangeAuthorizationPasswordAsync("Correct-Horse-42", "Other-Horse-43", None);
-            var remove = await client.RemoveAuthorizationPasswordAsync("Correct-Horse-42", None);
-            var requirement = await client.AuthorizeRequirementAsync("unknown", "Correct-Horse-42", None);
-            var current = (await client.GetSettingsAsync(None)).Settings;
-            var gated = await Assert.ThrowsAsync<IpcException>(() =>
-                client.SaveSettingsAsync(new SaveSettingsRequest(current with { AutoQuarantine = false }), None));
+            Assert.True((await client.GetAuthorizationStatusAsync(None)).Status.Configured);
+            // Refused without a token, with a requirement to authorize.
+            var refused = await client.SendAsync(IpcCommand.AddExclusion, payload, null, None);
+            Assert.False(refused.Success);
+            Assert.NotNull(refused.Required);
+            Assert.False((await client.AuthorizeRequirementAsync(refused.Required!.RequirementId, "Wrong-Horse-00", None)).Authorized);
+            var token = await client.AuthorizeRequirementAsync(refused.Required.RequirementId, "Correct-Horse-42", None);
+            Assert.True(token.Authorized, token.Message);
+            // The token is bound to its target.
+            var elsewhere = await client.SendAsync(IpcCommand.AddExclusion, otherPayload, token.TokenId, None);
+            Assert.False(elsewhere.Success);
+            Assert.Null(elsewhere.Required);
 
-            Assert.True(configured.Configured);
-            Assert.False(change.Success);
-            Assert.False(remove.Success);
-            Assert.False(requirement.Authorized);
-            Assert.True((await client.GetSettingsAsync(None)).Settings.AutoQuarantine);
-            Assert.Equal("This change needs the settings password.", gated.Message);
+            var again = (await client.SendAsync(IpcCommand.AddExclusion, payload, null, None)).Required!;
+            var second = await client.AuthorizeRequirementAsync(again.RequirementId, "Correct-Horse-42", None);
+            var accepted = await client.SendAsync(IpcCommand.AddExclusion, payload, second.TokenId, None);
+            Assert.True(accepted.Success, accepted.Error);
+            ruleId = IpcJson.Deserialize<AddExclusionResponse>(accepted.PayloadJson!).Exclusion.Id;
+
+            Assert.False((await client.ChangeAuthorizationPasswordAsync("Wrong-Horse-00", "Other-Horse-43", None)).Success);
+            Assert.True((await client.ChangeAuthorizationPasswordAsync("Correct-Horse-42", "Other-Horse-43", None)).Success);
+            Assert.True((await client.RemoveAuthorizationPasswordAsync("Other-Horse-43", None)).Success);
+            Assert.False((await client.GetAuthorizationStatusAsync(None)).Status.Configured);
+            // The tests run as root, an elevated caller: the administrator reset clears a password.
+            Assert.True((await client.ConfigureAuthorizationPasswordAsync("Correct-Horse-42", None)).Success);
+            Assert.True((await client.AdminResetAuthorizationAsync(None)).Success);
         }
         finally
         {
-            verifier.RemovePassword();
+            if ((await client.GetAuthorizationStatusAsync(None)).Status.Configured)
+                new AuthorizationVerifier(new JsonAuthorizationStore(UserDataFile("authorization.json"))).RemovePassword();
+            if (ruleId is not null) await client.RemoveExclusionAsync(new RemoveExclusionRequest(ruleId), None);
         }
-
-        Assert.False(unprotected.Status.Configured);
-        Assert.False(configure.Success);
-        Assert.False(adminReset.Success);
         Assert.False((await client.GetAuthorizationStatusAsync(None)).Status.Configured);
     }
 
