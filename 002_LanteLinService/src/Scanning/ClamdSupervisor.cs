@@ -74,6 +74,7 @@ public sealed class ClamdSupervisor : IDisposable
         try
         {
             Directory.CreateDirectory(_provisioning.DatabaseDir);
+            Directory.CreateDirectory(_provisioning.WorkingDir);
             var conf = Path.Combine(_provisioning.WorkingDir, "freshclam.conf");
             await File.WriteAllTextAsync(conf, ClamdConfWriter.BuildFreshclamConf(_provisioning), cancellationToken).ConfigureAwait(false);
             var psi = new ProcessStartInfo(_provisioning.FreshclamExePath)
@@ -103,6 +104,7 @@ public sealed class ClamdSupervisor : IDisposable
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _log.Error("freshclam could not be run.", ex);
+            if (!ClamdRunning) _status = "definitions download failed (no signature database)";
             return false;
         }
         finally

@@ -183,8 +183,9 @@ public sealed class QuarantineService : IQuarantineService
         catch (Exception ex)
         {
             // Any failure, including cancellation, marks the item RestoreFailed. That keeps it
-            // live, so a later detection retries the move.
-            await _metadata.SaveAsync(item with { Status = LanteLin.Contracts.QuarantineStatus.RestoreFailed }, cancellationToken).ConfigureAwait(false);
+            // live, so a later detection retries the move. It is saved without the caller's token,
+            // which may be the one just cancelled.
+            await _metadata.SaveAsync(item with { Status = LanteLin.Contracts.QuarantineStatus.RestoreFailed }, CancellationToken.None).ConfigureAwait(false);
             return LanteLin.Contracts.QuarantineActionResult.Fail(ex.Message, id);
         }
     }

@@ -50,6 +50,18 @@ public sealed class ClamdSupervisorTests : IDisposable
         Assert.Equal(ClamAvEnginePhase.Offline, (await status.GetAsync(CancellationToken.None)).Phase);
     }
 
+    [Fact]
+    public async Task A_failed_definitions_update_into_a_new_working_folder_reports_the_failure()
+    {
+        // /bin/false stands for a freshclam that finds no network: it exits non-zero.
+        var provisioning = new ClamdProvisioning(true, "/usr/sbin/clamd", "/bin/false", false,
+            Path.Combine(_dir.Path, "db"), Path.Combine(_dir.Path, "work"), "127.0.0.1", ClamdFixture.FreeLoopbackPort());
+        using var supervisor = new ClamdSupervisor(provisioning, 1024 * 1024, NullServiceLog.Instance);
+
+        Assert.False(await supervisor.UpdateDefinitionsAsync(CancellationToken.None));
+        Assert.StartsWith("definitions download failed", supervisor.StatusDetail);
+    }
+
     private static async Task WaitReachableAsync(ClamAvScanEngine engine)
     {
         var deadline = DateTime.UtcNow.AddSeconds(60);

@@ -60,4 +60,38 @@ public sealed class QuarantineServiceTests : IDisposable
         Assert.False((await service.RestoreAsync(item.Id, overwrite: true, CancellationToken.None)).Success);
         Assert.False(File.Exists(file));
     }
+
+    [Fact]
+    public async Task A_move_cancelled_midway_is_retried_by_the_next_detection()
+    {
+        string file = _dir.File("inbox/evil.exe", "MALWARE-BODY");
+        string root = Path.Combine(_dir.Path, "vault");
+        using var scan = new CancellationTokenSource();
+        var cancelled = new QuarantineService(new FileSystemQuarantineStore(root), new CancellingMover(scan),
+            new JsonQuarantineMetadataStore(Path.Combine(root, "meta")), new QuarantineOptions(root, true));
+        var candidate = new QuarantineCandidate(
+            file, "Test.Threat", "fake", ThreatCategory.Trojan, ThreatSeverity.High, DateTimeOffset.UtcNow);
+
+        await cancelled.RecordDetectionAsync(candidate, scan.Token);
+        var item = await Create(root, autoQuarantine: true).RecordDetectionAsync(candidate, CancellationToken.None);
+
+        Assert.Equal(QuarantineStatus.Quarantined, item.Status);
+        Assert.False(File.Exists(file));
+    }
+
+    /// <summary>The scan is cancelled while the file is being moved.</summary>
+    private sealed class CancellingMover(CancellationTokenSource scan) : IQuarantineFileMover
+    {
+        public Task MoveIntoQuarantineAsync(string sourcePath, string blobPath, CancellationToken cancellationToken)
+        {
+            scan.Cancel();
+            cancellationToken.ThrowIfCancellationRequested();
+            return Task.CompletedTask;
+        }
+
+        public Task RestoreAsync(string blobPath, string destinationPath, bool overwrite, string? expectedSha256, CancellationToken cancellationToken)
+            => throw new NotSupportedException();
+
+        public Task DeleteAsync(string blobPath, CancellationToken cancellationToken) => throw new NotSupportedException();
+    }
 }

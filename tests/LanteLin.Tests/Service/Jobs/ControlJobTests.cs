@@ -59,6 +59,7 @@ public sealed class ControlJobTests(ServiceStartFixture service)
         await SettingsFileMatchesAsync(text => !text.Contains("\"beta\""));
         DeleteSettingsFile();
 
+        Assert.Equal("1.0.0", before.CurrentVersion);
         Assert.Equal("stable", before.Channel);
         // The update server can't be reached here: the earlier state stays and no release is offered.
         Assert.Equal(before.State, checkedStatus.State);
