@@ -98,8 +98,8 @@ public sealed class NetworkPreventionService : INetworkPreventionCommandHandler
             if (request.RemotePort is < 0 or > 65535)
                 return Refuse($"refused port {request.RemotePort}", "The port must be between 0 and 65535.");
             string protocol = (request.Protocol ?? "TCP").Trim().ToUpperInvariant();
-            if (protocol is not ("TCP" or "UDP"))
-                return Refuse($"refused protocol {request.Protocol}", "The protocol must be TCP or UDP.");
+            if (protocol is not ("TCP" or "UDP" or "ANY"))
+                return Refuse($"refused protocol {request.Protocol}", "The protocol must be TCP, UDP or Any.");
             string direction = string.Equals(request.Direction?.Trim(), "Inbound", StringComparison.OrdinalIgnoreCase) ? "Inbound" : "Outbound";
             if (_rules.Count >= _maxRules)
                 return Refuse("refused: rule table full", $"At most {_maxRules} rules can be held.");
@@ -188,7 +188,7 @@ public sealed class NetworkPreventionService : INetworkPreventionCommandHandler
     {
         if (!_client.IsDriverAvailable()) return;
         _client.ClearAll();
-        _client.CommitBatch(_rules.Select(ToSpec).ToList(), Array.Empty<PreventionFilterSpec>());
+        _client.CommitBatch(_rules.SelectMany(ToSpecs).ToList(), Array.Empty<PreventionFilterSpec>());
         _client.SetEnabled(true);
     }
 
@@ -196,21 +196,23 @@ public sealed class NetworkPreventionService : INetworkPreventionCommandHandler
     private bool TryCommit(IReadOnlyList<NetworkBlockRule> adds, IReadOnlyList<NetworkBlockRule> removes)
     {
         if (!_client.IsDriverAvailable()) return true;
-        return _client.CommitBatch(adds.Select(ToSpec).ToList(), removes.Select(ToSpec).ToList());
+        return _client.CommitBatch(adds.SelectMany(ToSpecs).ToList(), removes.SelectMany(ToSpecs).ToList());
     }
 
-    private static PreventionFilterSpec ToSpec(NetworkBlockRule rule)
+    /// <summary>One filter per protocol the driver knows: an "Any" rule gives a TCP and a UDP filter.</summary>
+    private static IEnumerable<PreventionFilterSpec> ToSpecs(NetworkBlockRule rule)
     {
         var address = new byte[16];
         IPAddress.Parse(rule.RemoteAddress).GetAddressBytes().CopyTo(address, 0);
-        return new PreventionFilterSpec
+        ushort[] protocols = rule.Protocol switch { "UDP" => [17], "ANY" => [6, 17], _ => [6] };
+        return protocols.Select(protocol => new PreventionFilterSpec
         {
             RemoteAddr = address,
             RemotePort = (ushort)rule.RemotePort,
-            Protocol = (ushort)(rule.Protocol == "UDP" ? 17 : 6),
+            Protocol = protocol,
             Direction = rule.Direction == "Inbound" ? PreventionIoctl.DirInbound : PreventionIoctl.DirOutbound,
             IpVersion = rule.IpVersion == "IPv6" ? PreventionIoctl.IpV6 : PreventionIoctl.IpV4,
-        };
+        });
     }
 
     private Task<AddBlockRuleResponse> Refuse(string auditLine, string error)

@@ -75,4 +75,19 @@ public class NetworkPreventionServiceTests
         Assert.Single(client.Batches.Last().Removes);
         Assert.Equal(1, client.Heartbeats);
     }
+
+    [Fact]
+    public async Task An_Any_protocol_rule_is_one_rule_staged_as_a_TCP_and_a_UDP_filter()
+    {
+        var client = new RecordingClient();
+        var service = new NetworkPreventionService(client, new DefaultSafetyAllowlist());
+        service.Restore(true, Array.Empty<NetworkBlockRule>());
+
+        var added = await service.AddBlockRuleAsync(new("203.0.113.9", 0, "Any", "Outbound", "IPv4", null, null, null), default);
+        await service.RemoveBlockRuleAsync(new RemoveBlockRuleRequest(added.Rule!.RuleId), default);
+
+        Assert.True(added.Ok, added.Error);
+        Assert.Equal(new ushort[] { 6, 17 }, client.Batches[^2].Adds.Select(s => s.Protocol));
+        Assert.Equal(new ushort[] { 6, 17 }, client.Batches[^1].Removes.Select(s => s.Protocol));
+    }
 }
