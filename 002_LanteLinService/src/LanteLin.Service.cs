@@ -1327,9 +1327,12 @@ public sealed partial class ServiceWorker : BackgroundService
             : "  network prevention (TCP-4C): ready (operator-approved blocking, default OFF; config persists; enforcement-only driver, ship gated on legal)");
 
         var categoryProviders = new LanteLin.Core.CloudIntelligence.Parental.CategoryProviderRegistry();
+        var categoryCatalog = StartupScope.LoadCategoryCatalog();
+        categoryProviders.Register(
+            new LanteLin.Core.CloudIntelligence.Parental.Providers.LocalCatalogCategoryProvider(categoryCatalog));
         var categoryOptions = new LanteLin.Core.CloudIntelligence.Parental.CategoryIntelligenceOptions
         {
-            Enabled = false
+            Enabled = categoryCatalog.Count > 0
         };
         var categoryCache = new LanteLin.Core.CloudIntelligence.Parental.CategoryCache(
             4096, TimeSpan.FromHours(12));
@@ -1347,8 +1350,9 @@ public sealed partial class ServiceWorker : BackgroundService
             new LanteLin.Core.Detection.IEvidenceSource[] { categoryEvidence },
             LanteLin.Core.CloudIntelligence.Parental.CategoryClassificationRule.Rules(),
             TimeSpan.FromHours(12));
-        Console.WriteLine(
-            "  parental control (TCP-5C): ready (category-based policy over TCP-4C enforcement; vendor-neutral, fail-open, DEFAULT OFF — no provider configured; ship gated on child-privacy/legal + license)");
+        Console.WriteLine(categoryCatalog.Count > 0
+            ? $"  parental control (TCP-5C): ON — local category catalog, {categoryCatalog.Count} entries (category-based policy over TCP-4C enforcement; fail-open)"
+            : "  parental control (TCP-5C): ready (category-based policy over TCP-4C enforcement; vendor-neutral, fail-open, DEFAULT OFF — no provider configured; ship gated on child-privacy/legal + license)");
 
         string authorizationDir = LanteLin.Core.Hosting.AuthorizationPathResolver.DirectoryForMode(scope.mode);
         var authorizationStore = new LanteLin.Core.Authorization.JsonAuthorizationStore(

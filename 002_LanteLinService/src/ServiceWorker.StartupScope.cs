@@ -440,5 +440,23 @@ public sealed partial class ServiceWorker
             var item = (await quarantineHandler.GetAsync(new GetQuarantineItemRequest(id), cancellationToken).ConfigureAwait(false)).Item;
             return item is null ? null : new LanteLin.Core.Authorization.QuarantineTargetInfo(item.OriginalPath, item.Sha256);
         }
+
+        /// <summary>
+        /// The category catalog shipped beside the service binaries (rules/parental/categories.json:
+        /// host or IP → category ids); empty when the file is missing or unreadable.
+        /// </summary>
+        public static LanteLin.Core.CloudIntelligence.Parental.Providers.InMemoryCategoryCatalog LoadCategoryCatalog()
+        {
+            try
+            {
+                var path = Path.Combine(AppContext.BaseDirectory, "rules", "parental", "categories.json");
+                return new(System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, IReadOnlyList<string>>>(
+                    File.ReadAllText(path))!);
+            }
+            catch
+            {
+                return new(new Dictionary<string, IReadOnlyList<string>>());
+            }
+        }
     }
 }

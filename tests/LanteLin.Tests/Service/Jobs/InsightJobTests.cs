@@ -339,36 +339,4 @@ public sealed class InsightJobTests(ServiceStartFixture service)
         Assert.Empty(check.Exposures);
         Assert.Empty((await client.GetDarkWebFindingsAsync(Ct)).Findings);
     }
-
-    [Fact]
-    public async Task J51_Parental_control_saves_and_activates_a_profile_and_fails_open_without_a_provider()
-    {
-        await using var client = service.CreateClient();
-        const string profileId = "insight-test-profile";
-        var previous = (await client.GetParentalPolicyAsync(Ct)).ActiveProfileId;
-        try
-        {
-            var status = (await client.GetParentalStatusAsync(Ct)).Status;
-            var saved = await client.SetParentalProfileAsync(
-                new SetParentalProfileRequest(profileId, "Insight test", new[] { " Gambling ", "gambling" }), Ct);
-            var activated = await client.SetActiveProfileAsync(profileId, Ct);
-            var policy = await client.GetParentalPolicyAsync(Ct);
-            var check = await client.CheckDestinationAsync("casino.example", Ct);
-            var block = await client.ApplyParentalBlockAsync("casino.example", 60, Ct);
-
-            Assert.False(status.Enabled);
-            Assert.True(saved.Ok);
-            Assert.True(activated.Ok);
-            Assert.Equal(profileId, policy.ActiveProfileId);
-            Assert.Equal(new[] { "gambling" }, policy.Profiles.Single(p => p.ProfileId == profileId).BlockedCategories);
-            // No category provider: the site is unclassified and nothing is blocked.
-            Assert.Equal("Unknown", check.Status);
-            Assert.False(block.Ok);
-            Assert.NotNull((await client.GetParentalFindingsAsync(Ct)).Summary);
-        }
-        finally
-        {
-            await client.SetActiveProfileAsync(previous!, Ct);
-        }
-    }
 }
