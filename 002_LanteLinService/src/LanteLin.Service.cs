@@ -1274,11 +1274,20 @@ public sealed partial class ServiceWorker : BackgroundService
             ? $"  cloud protection (TCP-5A): ON (consented) — {(string.IsNullOrWhiteSpace(scope.cloudCfg.Endpoint) ? "no endpoint configured (offline)" : "endpoint configured")}; advisory, hash-only egress"
             : "  cloud protection (TCP-5A): OFF by default (opt-in + explicit consent required; hash-only egress; offline-first)");
 
+        string darkWebEndpoint = scope.settingsSnapshot.Settings.DarkWeb.Endpoint;
         var breachProviders = new LanteLin.Core.CloudIntelligence.DarkWeb.BreachProviderRegistry();
         var breachOptions = new LanteLin.Core.CloudIntelligence.DarkWeb.BreachIntelligenceOptions
         {
-            Enabled = false
+            Enabled = !string.IsNullOrWhiteSpace(darkWebEndpoint)
         };
+        // Breach lookups are on only when the DarkWeb endpoint is set; each check still needs the
+        // user's consent.
+        if (breachOptions.Enabled)
+        {
+            breachProviders.Register(
+                new LanteLin.Core.CloudIntelligence.DarkWeb.HttpBreachProvider(_cloudHttpClient, darkWebEndpoint));
+        }
+
         var breachIntelligence = new LanteLin.Core.CloudIntelligence.DarkWeb.BreachIntelligenceService(
             breachProviders, breachOptions);
         var breachEvidence = new LanteLin.Core.CloudIntelligence.DarkWeb.BreachEvidenceSource(
@@ -1290,8 +1299,9 @@ public sealed partial class ServiceWorker : BackgroundService
             new LanteLin.Core.Detection.IEvidenceSource[] { breachEvidence },
             LanteLin.Core.CloudIntelligence.DarkWeb.BreachRiskRule.Rules(),
             TimeSpan.FromHours(12));
-        Console.WriteLine(
-            "  dark web monitoring (TCP-5B): ready (advisory breach lookup; vendor-neutral, k-anonymized, consent-gated, offline-first, DEFAULT OFF — no provider configured; ship gated on license + privacy/legal)");
+        Console.WriteLine(breachOptions.Enabled
+            ? "  dark web monitoring (TCP-5B): ON — breach endpoint configured (advisory breach lookup; k-anonymized, consent-gated)"
+            : "  dark web monitoring (TCP-5B): ready (advisory breach lookup; vendor-neutral, k-anonymized, consent-gated, offline-first, DEFAULT OFF — no provider configured; ship gated on license + privacy/legal)");
 
         string preventionDir = Path.Combine(productDataRoot, "NetworkPrevention");
         try

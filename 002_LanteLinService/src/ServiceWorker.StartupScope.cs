@@ -362,8 +362,18 @@ public sealed partial class ServiceWorker
         /// <summary>The settings in effect: the last saved ones, else those read at start-up.</summary>
         public AppSettings GetCurrentSettings() => Worker._liveSettings ?? settingsSnapshot.Settings;
 
-        /// <summary>No cloud reputation provider ships with the product, so cloud lookups stay "not configured".</summary>
-        public LanteLin.Core.CloudIntelligence.ICloudReputationProvider? CreateCloudProvider(SetCloudProtectionRequest request) => null;
+        /// <summary>
+        /// The hash-reputation server at the request's endpoint, or at the saved one when the request
+        /// names none; null when there is no endpoint, so cloud lookups stay "not configured".
+        /// </summary>
+        public LanteLin.Core.CloudIntelligence.ICloudReputationProvider? CreateCloudProvider(SetCloudProtectionRequest request)
+        {
+            string endpoint = string.IsNullOrWhiteSpace(request.Endpoint) ? cloudCfg.Endpoint : request.Endpoint;
+            return string.IsNullOrWhiteSpace(endpoint)
+                ? null
+                : new LanteLin.Core.CloudIntelligence.HttpCloudReputationProvider(
+                    Worker._cloudHttpClient!, endpoint, request.ApiKeyHeaderName, request.ApiKey);
+        }
 
         public Task PersistCloudProtectionAsync(SetCloudProtectionRequest request, CancellationToken cancellationToken)
         {

@@ -26,6 +26,7 @@ public sealed record AppSettings
     public WifiSettings Wifi { get; init; } = new();
     public WebProtectionSettings WebProtection { get; init; } = new();
     public CloudProtectionSettings CloudProtection { get; init; } = new();
+    public DarkWebSettings DarkWeb { get; init; } = new();
     public NetworkPreventionSettings NetworkPrevention { get; init; } = new();
     public BehaviorMonitorSettings BehaviorMonitor { get; init; } = new();
     public KernelDriverSettings KernelDriver { get; init; } = new();

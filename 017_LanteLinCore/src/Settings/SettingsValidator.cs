@@ -56,6 +56,7 @@ public static class SettingsValidator
                 LookupTimeoutSeconds = Clamp(cloud.LookupTimeoutSeconds, SettingsDefaults.CloudLookupTimeoutFloor, SettingsDefaults.CloudLookupTimeoutCeiling, "CloudProtection.LookupTimeoutSeconds", notes),
                 CacheTtlHours = Clamp(cloud.CacheTtlHours, SettingsDefaults.CloudCacheTtlFloor, SettingsDefaults.CloudCacheTtlCeiling, "CloudProtection.CacheTtlHours", notes),
             },
+            DarkWeb = Section(s.DarkWeb, "DarkWeb", notes),
             NetworkPrevention = prevention with { Rules = prevention.Rules ?? [] },
             BehaviorMonitor = Section(s.BehaviorMonitor, "BehaviorMonitor", notes),
             KernelDriver = Section(s.KernelDriver, "KernelDriver", notes),
