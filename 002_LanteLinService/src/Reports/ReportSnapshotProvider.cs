@@ -387,8 +387,9 @@ public sealed class ReportSnapshotProvider : IReportSnapshotProvider
             }
         }
         catch { /* fail soft */ }
+        var openCount = open.Count;
         if (open.Count == 0) open.Add(new ReportRowDto("(no open actions)", "—"));
-        return new ReportDto(now, "Remediation", "LanteLin — Remediation (snapshot)", edition, open.Count, $"{open.Count} open",
+        return new ReportDto(now, "Remediation", "LanteLin — Remediation (snapshot)", edition, openCount, $"{openCount} open",
             new[] { new ReportSectionDto("Open actions", open), new ReportSectionDto("Completed", done.Count > 0 ? done : NoneRows()) });
     }
 
