@@ -35,9 +35,9 @@ public sealed class NativeWindowsInventoryProvider : IInventoryProvider
 
         // The 64-bit and 32-bit machine views and the user hive are read separately. The same
         // product can appear in more than one, and DedupeSoftware removes exact repeats.
-        try { ReadUninstall(RegistryHive.LocalMachine, RegistryView.Registry64, software, ct); } catch { errors++; }
-        try { ReadUninstall(RegistryHive.LocalMachine, RegistryView.Registry32, software, ct); } catch { errors++; }
-        try { ReadUninstall(RegistryHive.CurrentUser, RegistryView.Default, software, ct); } catch { errors++; }
+        try { ReadUninstall(RegistryHive.LocalMachine, RegistryView.Registry64, software, ct); } catch (OperationCanceledException) { throw; } catch { errors++; }
+        try { ReadUninstall(RegistryHive.LocalMachine, RegistryView.Registry32, software, ct); } catch (OperationCanceledException) { throw; } catch { errors++; }
+        try { ReadUninstall(RegistryHive.CurrentUser, RegistryView.Default, software, ct); } catch (OperationCanceledException) { throw; } catch { errors++; }
         // Runs after the uninstall reads because it also scans the collected software names.
         try { CollectBrowsers(browsers, software); } catch { errors++; }
 
