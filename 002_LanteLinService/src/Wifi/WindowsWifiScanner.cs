@@ -250,11 +250,11 @@ public sealed class WindowsWifiScanner : IWifiScanner
         return auth switch
         {
             9 => WifiSecurityType.Wpa3Personal,
-            8 or 11 => WifiSecurityType.WpaPersonal,
-            7 => WifiSecurityType.WpaEnterprise,
-            6 => WifiSecurityType.WpaPersonal,
-            4 or 5 => WifiSecurityType.Wpa2Personal,
-            3 => WifiSecurityType.WpaPersonal,
+            8 or 11 => WifiSecurityType.WpaEnterprise,
+            7 => WifiSecurityType.Wpa2Personal,
+            6 => WifiSecurityType.WpaEnterprise,
+            4 or 5 => WifiSecurityType.WpaPersonal,
+            3 => WifiSecurityType.WpaEnterprise,
             _ => WifiSecurityType.Unknown
         };
     }
