@@ -59,7 +59,7 @@ public static class NativeLibyaraProbe
         if (!string.Equals(actual, lockInfo.Sha256, StringComparison.OrdinalIgnoreCase))
         {
             return new NativeLibProbeResult(
-                NativeLibState.HashMismatch,
+                NativeLibState.ChecksumMismatch,
                 lockInfo.Version, lockInfo.Sha256, dllPath,
                 $"SHA-256 mismatch (expected {lockInfo.Sha256}, got {actual})");
         }
