@@ -272,6 +272,7 @@ public sealed class NativeYaraHostClient : INativeYaraHostClient, IAsyncDisposab
 			throw new IOException("native YARA host has exited");
 		}
 
+		var process = _process;
 		await _mutex.WaitAsync(cancellationToken).ConfigureAwait(false);
 		try
 		{
@@ -287,6 +288,19 @@ public sealed class NativeYaraHostClient : INativeYaraHostClient, IAsyncDisposab
 			var payload = await IpcFraming.ReadMessageAsync(_stdout, token).ConfigureAwait(false)
 				?? throw new IOException("native YARA host closed the stream");
 			return IpcJson.Deserialize<NativeYaraResponse>(payload);
+		}
+		catch (OperationCanceledException)
+		{
+			// A reply to this request may still arrive on the pipe, so the worker is replaced
+			// rather than letting a later request read it as its own.
+			TryKill(process);
+			if (request.Command != NativeYaraCommand.Shutdown)
+			{
+				process.Dispose();
+				_process = null;
+				await StartAsync(CancellationToken.None).ConfigureAwait(false);
+			}
+			throw;
 		}
 		finally
 		{
