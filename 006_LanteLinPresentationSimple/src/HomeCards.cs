@@ -78,7 +78,9 @@ public static class HomeCards
                 : "The malware detection engine cannot produce results right now (engine unreachable, "
                   + "disabled, or its signature database is missing). Updating the virus definitions "
                   + "restores the missing-database case.")
-            : "Real-time monitoring and the detection engine are both observed working.";
+            : kind == "Good"
+                ? "Real-time monitoring and the detection engine are both observed working."
+                : "The real-time protection and detection engine state has not been read yet.";
         // The update action is offered only when real-time protection is not the Problem, because
         // then the Warn came from the engine, and a missing database is fixed by updating. A
         // stopped real-time monitor gets no action.
@@ -117,7 +119,9 @@ public static class HomeCards
                   + "configuration). Network protection on this PC is reduced until it is restored. "
                   + "The firewall is a Windows feature — turn it back on in Windows Security; Virus "
                   + "Guardia observes it and will show the recovery on the next check."
-                : "The Windows Firewall posture is observed healthy across its profiles.",
+                : kind == "Good"
+                    ? "The Windows Firewall posture is observed healthy across its profiles."
+                    : "The Windows Firewall state has not been read yet.",
             // T013: the only action offered opens Windows Security; the firewall is not changed here.
             ActionKey: kind == "Warn" ? "open-windows-firewall" : "",
             ActionText: kind == "Warn" ? "Open Windows Security" : "");
@@ -145,7 +149,9 @@ public static class HomeCards
                 StateKind: kind,
                 StateText: StateText(kind),
                 SubText: state,
-                DetailText: "LanteLin's own files and configuration show no tampering findings.");
+                DetailText: kind == "Good"
+                    ? "LanteLin's own files and configuration show no tampering findings."
+                    : "The self-defence audit has not been read yet.");
         }
 
         // Finding ids are matched by ordinal prefix, never by their display text, so a new id can
