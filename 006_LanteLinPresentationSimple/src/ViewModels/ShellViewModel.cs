@@ -1110,30 +1110,37 @@ public sealed class ShellViewModel : ViewModelBase, IAsyncDisposable
     private async Task SaveSettingsAsync()
     {
         SettingsMessage = string.Empty;
-        var result = await RunProtectedAsync(
-            IpcCommand.SaveSettings, new SaveSettingsRequest(_editor.ToDto()), TimeSpan.FromSeconds(30));
-        if (!result.Success || string.IsNullOrEmpty(result.PayloadJson))
+        try
         {
-            SettingsMessage = result.Error ?? "The settings could not be saved.";
-            return;
+            var result = await RunProtectedAsync(
+                IpcCommand.SaveSettings, new SaveSettingsRequest(_editor.ToDto()), TimeSpan.FromSeconds(30));
+            if (!result.Success || string.IsNullOrEmpty(result.PayloadJson))
+            {
+                SettingsMessage = result.Error ?? "The settings could not be saved.";
+                return;
+            }
+            var response = IpcJson.Deserialize<SaveSettingsResponse>(result.PayloadJson);
+            if (!response.Success)
+            {
+                SettingsMessage = response.Error ?? "The service rejected the settings.";
+                return;
+            }
+            _editor.Load(response.Settings);
+            RaiseSettingsEditorChanged();
+            // e.g. with one adjustment "A" and a restart needed: "Saved. Adjusted: A. Takes full
+            // effect after the LanteLin service restarts."
+            SettingsMessage = "Saved."
+                + (response.Adjustments.Count > 0
+                    ? " Adjusted: " + string.Join("; ", response.Adjustments) + "."
+                    : string.Empty)
+                + (response.RestartRequired
+                    ? " Takes full effect after the LanteLin service restarts."
+                    : string.Empty);
         }
-        var response = IpcJson.Deserialize<SaveSettingsResponse>(result.PayloadJson);
-        if (!response.Success)
+        catch (Exception exception)
         {
-            SettingsMessage = response.Error ?? "The service rejected the settings.";
-            return;
+            SettingsMessage = "Save failed: " + exception.Message;
         }
-        _editor.Load(response.Settings);
-        RaiseSettingsEditorChanged();
-        // e.g. with one adjustment "A" and a restart needed: "Saved. Adjusted: A. Takes full
-        // effect after the LanteLin service restarts."
-        SettingsMessage = "Saved."
-            + (response.Adjustments.Count > 0
-                ? " Adjusted: " + string.Join("; ", response.Adjustments) + "."
-                : string.Empty)
-            + (response.RestartRequired
-                ? " Takes full effect after the LanteLin service restarts."
-                : string.Empty);
     }
 
     /// <summary>
