@@ -53,13 +53,15 @@ public static class ServiceBinaryPath
             return (null, DriverReasonCode.BinaryNotFound);
 
         // 3) Cut the path right after the first occurrence of the expected
-        //    file name, dropping any trailing arguments.
+        //    file name that forms a whole path segment, dropping any trailing arguments.
         int idx = trimmed.IndexOf(expectedFileName, StringComparison.OrdinalIgnoreCase);
+        while (idx >= 0 && !IsWholeFileName(trimmed, idx, expectedFileName.Length))
+            idx = trimmed.IndexOf(expectedFileName, idx + 1, StringComparison.OrdinalIgnoreCase);
         if (idx < 0)
             return (null, DriverReasonCode.BinaryNotFound);
-        // The cut happens at the first match, so with expected name "a.sys", the value
-        // C:\x\a.sys.bak\a.sys is cut to C:\x\a.sys, and any argument text after the name is
-        // dropped.
+        // The cut happens at the first match that starts a path segment and is followed by the
+        // end or whitespace, so with expected name "a.sys", the value C:\x\a.sys.bak\a.sys is
+        // kept whole, and any argument text after the name is dropped.
         trimmed = trimmed.Substring(0, idx + expectedFileName.Length).Trim();
 
         // 4) Strip NT-device and SystemRoot prefixes.
@@ -133,6 +135,14 @@ public static class ServiceBinaryPath
     /// </summary>
     private static string WindowsDirectory =>
         Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+
+    private static bool IsWholeFileName(string s, int idx, int length)
+    {
+        int end = idx + length;
+        bool startOk = idx == 0 || s[idx - 1] == '\\' || s[idx - 1] == '/';
+        bool endOk = end == s.Length || char.IsWhiteSpace(s[end]);
+        return startOk && endOk;
+    }
 }
 
 /// <summary>
