@@ -358,6 +358,9 @@ public sealed partial class KernelDriverLifecycle : IKernelEvidenceLossReporter,
             }
             // Drain and registry counts are deliberately not checked: a busy-but-healthy driver
             // must not be misread as lost authority.
+            // A passing cycle refreshes the evaluation time so status stays current while the
+            // driver is healthy.
+            lock (_snapshotLock) { _lastTransitionUtc = _time.GetUtcNow(); }
             return DriverReasonCode.Ok;
         }
         catch
