@@ -735,6 +735,12 @@ public sealed class NamedPipeScanControlClient
                 Disconnect();
                 throw new ServiceUnavailableException("Lost connection to the service.", ex);
             }
+            catch (OperationCanceledException)
+            {
+                // A cancelled exchange may leave a partial frame or an unread reply on the pipe.
+                Disconnect();
+                throw;
+            }
         }
         finally
         {
@@ -771,7 +777,7 @@ public sealed class NamedPipeScanControlClient
                 var response = IpcJson.Deserialize<IpcResponse>(responseJson);
                 if (!response.Success)
                 {
-                    // A service failure keeps the connection. Only transport errors disconnect.
+                    // A service failure keeps the connection. Only transport errors and cancellation disconnect.
                     throw new IpcException(response.Error ?? "Unknown IPC error.");
                 }
 
@@ -791,6 +797,12 @@ public sealed class NamedPipeScanControlClient
                 // IpcException pass through unchanged and leave the pipe in place.
                 Disconnect();
                 throw new ServiceUnavailableException("Lost connection to the service.", ex);
+            }
+            catch (OperationCanceledException)
+            {
+                // A cancelled exchange may leave a partial frame or an unread reply on the pipe.
+                Disconnect();
+                throw;
             }
         }
         finally
