@@ -73,6 +73,7 @@ public sealed class BackupService : IBackupCommandHandler
                 // when every file is later skipped.
                 WriteManifest(zip, createdUtc);
 
+                var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (string folder in request.Folders)
                 {
                     // Missing or blank folders are skipped silently and are not counted as skipped
@@ -83,20 +84,29 @@ public sealed class BackupService : IBackupCommandHandler
                     }
 
                     string folderFull = Path.GetFullPath(folder);
-                    // Entries are rooted at the folder's own name, so two selected folders with
-                    // the same name share one prefix inside the archive.
+                    // Entries are rooted at the folder's own name; a repeated name gets a numbered
+                    // suffix so each selected folder keeps its own prefix inside the archive.
                     string folderName = new DirectoryInfo(folderFull).Name;
+                    string baseName = folderName;
+                    for (int n = 2; !usedNames.Add(folderName); n++)
+                    {
+                        folderName = $"{baseName} ({n})";
+                    }
 
                     IEnumerable<string> files;
                     try
                     {
-                        files = Directory.EnumerateFiles(folderFull, "*", SearchOption.AllDirectories);
+                        files = Directory.EnumerateFiles(folderFull, "*", new EnumerationOptions
+                        {
+                            RecurseSubdirectories = true,
+                            IgnoreInaccessible = true,
+                            AttributesToSkip = 0,
+                        });
                     }
                     catch
                     {
-                        // Enumeration is lazy, so an access error raised while iterating the files
-                        // is not caught here but by the outer handler, which fails the whole
-                        // backup.
+                        // Enumeration is lazy; subfolders that cannot be read are skipped by the
+                        // enumeration options rather than failing the whole backup.
                         continue;
                     }
 

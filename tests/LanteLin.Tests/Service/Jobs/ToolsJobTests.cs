@@ -134,11 +134,14 @@ public sealed class ToolsJobTests(ServiceStartFixture service) : IDisposable
         await File.WriteAllTextAsync(Path.Combine(source, "a.txt"), "alpha");
         Directory.CreateDirectory(Path.Combine(source, "sub"));
         await File.WriteAllTextAsync(Path.Combine(source, "sub", "b.txt"), "beta");
+        // A second selected folder of the same name keeps its own files.
+        var sameName = Folder(Path.Combine("other", "documents"));
+        await File.WriteAllTextAsync(Path.Combine(sameName, "a.txt"), "other alpha");
         var destination = Folder("backups");
 
-        var created = await client.CreateBackupAsync([source], destination, None);
+        var created = await client.CreateBackupAsync([source, sameName], destination, None);
         Assert.True(created.Success, created.Error);
-        Assert.Equal(2, created.FileCount);
+        Assert.Equal(3, created.FileCount);
         var listed = Assert.Single((await client.ListBackupsAsync(destination, None)).Backups);
         Assert.Equal(created.BackupPath, listed.Path);
         Assert.NotNull(listed.CreatedUtc);
@@ -147,8 +150,10 @@ public sealed class ToolsJobTests(ServiceStartFixture service) : IDisposable
         var restoreTo = Folder("restored");
         var restored = await client.RestoreBackupAsync(created.BackupPath, restoreTo, None);
         Assert.True(restored.Success, restored.Error);
-        Assert.Equal(2, restored.FileCount);
+        Assert.Equal(3, restored.FileCount);
         Assert.Equal("beta", await File.ReadAllTextAsync(Path.Combine(restoreTo, "documents", "sub", "b.txt")));
+        Assert.Equal("alpha", await File.ReadAllTextAsync(Path.Combine(restoreTo, "documents", "a.txt")));
+        Assert.Equal("other alpha", await File.ReadAllTextAsync(Path.Combine(restoreTo, "documents (2)", "a.txt")));
     }
 
     [Fact]
