@@ -127,13 +127,14 @@ namespace LanteLin.Core.CloudIntelligence.Parental
                 if (response == null)
                     continue;
 
-                // ToDictionary throws if the provider returns two entries whose destinations
-                // normalize to the same key, and that exception is not caught here.
+                // Entries whose destinations normalize to the same key have their categories
+                // merged into one list.
                 Dictionary<string, IReadOnlyList<string>> byDestination = response
                     .Where(r => r != null && !string.IsNullOrWhiteSpace(r.Destination) && r.CategoryIds != null)
+                    .GroupBy(r => r.Destination.Trim().ToLowerInvariant(), StringComparer.Ordinal)
                     .ToDictionary(
-                        r => r.Destination.Trim().ToLowerInvariant(),
-                        r => r.CategoryIds,
+                        g => g.Key,
+                        g => (IReadOnlyList<string>)g.SelectMany(r => r.CategoryIds).ToList(),
                         StringComparer.Ordinal);
 
                 foreach (CategoryRequest request in batch)
