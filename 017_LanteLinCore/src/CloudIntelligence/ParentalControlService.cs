@@ -158,7 +158,13 @@ public sealed class ParentalControlService : IParentalControlCommandHandler
                 BlockedCategories: categories));
             // Save runs inside the lock so the persisted file follows the same order as in-memory
             // updates; a failed write is swallowed and only the in-memory policy changes.
-            _policy = _policy with { Profiles = profiles };
+            _policy = _policy with
+            {
+                Profiles = profiles,
+                ActiveProfileId = string.Equals(_policy.ActiveProfileId, request.ProfileId, StringComparison.OrdinalIgnoreCase)
+                    ? request.ProfileId.Trim()
+                    : _policy.ActiveProfileId,
+            };
             _store.Save(_policy);
         }
 

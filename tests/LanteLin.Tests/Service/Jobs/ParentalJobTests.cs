@@ -24,6 +24,9 @@ public sealed class ParentalJobTests(ServiceStartFixture service)
             Assert.True((await client.SetParentalProfileAsync(
                 new SetParentalProfileRequest(profileId, "Parental test", new[] { "gambling" }), Ct)).Ok);
             Assert.True((await client.SetActiveProfileAsync(profileId, Ct)).Ok);
+            // Upserting the active profile under another letter case keeps it active.
+            Assert.True((await client.SetParentalProfileAsync(
+                new SetParentalProfileRequest(profileId.ToUpperInvariant(), "Parental test", new[] { "gambling" }), Ct)).Ok);
 
             Assert.True((await client.GetParentalStatusAsync(Ct)).Status.Enabled);
             Assert.Equal("Block", (await client.CheckDestinationAsync("casino.example", Ct)).Status);
