@@ -21,7 +21,7 @@ public sealed class DetectionService : IDetectionCommandHandler
     private readonly IReadOnlyList<IEvidenceSource> _sources;
     private readonly EvidenceEngine _evidence;
     private readonly RuleEngine _rules;
-    private readonly FindingEngine _findings;
+    private FindingEngine _findings;
     private readonly Func<DateTimeOffset> _now;
     /// <summary>
     /// One lock serializes every request, because the engines below keep plain dictionaries and
@@ -59,8 +59,9 @@ public sealed class DetectionService : IDetectionCommandHandler
                 catch { /* a failing source degrades to "no evidence", not an error surfaced upward */ }
             }
 
-            // Findings are merged, never cleared, so a finding stays in the report after its
-            // evidence expires until the same rule and subject fire again.
+            // Findings are rebuilt from the current evidence on every request, so a finding leaves
+            // the report once its evidence expires.
+            _findings = new FindingEngine();
             _findings.Merge(_rules.Evaluate(_evidence, _now));
 
             var evidence = _evidence.Current();

@@ -35,4 +35,16 @@ public sealed class CrossViewRuleTests
         Assert.Empty(Findings(_ => false, View("ProcessView.Kernel", "pid:666")));
         Assert.Empty(Findings(_ => throw new InvalidOperationException(), View("ProcessView.Kernel", "pid:666")));
     }
+
+    [Fact]
+    public async Task A_finding_leaves_the_report_once_its_evidence_has_expired()
+    {
+        var now = Now;
+        var service = new DetectionService(new[] { new FixedEvidenceSource([View("ProcessView.Kernel", "pid:666")]) },
+            RootkitRulePack.Rules(_ => true), null, () => now);
+
+        Assert.Single((await service.GetFindingsAsync(new GetFindingsRequest(), CancellationToken.None)).Findings);
+        now = now.AddMinutes(11);
+        Assert.Empty((await service.GetFindingsAsync(new GetFindingsRequest(), CancellationToken.None)).Findings);
+    }
 }
