@@ -27,23 +27,28 @@ public sealed class RemediationCommandHandler : IRemediationCommandHandler
     }
 
     private async Task<IReadOnlyList<ActionItemDto>> AggregateAsync(CancellationToken ct)
+        => (await AggregateWithStatusAsync(ct).ConfigureAwait(false)).Items;
+
+    private async Task<(IReadOnlyList<ActionItemDto> Items, bool Complete)> AggregateWithStatusAsync(CancellationToken ct)
     {
         var all = new List<ActionItemDto>();
+        var complete = true;
         foreach (var s in _sources)
         {
-            // A source that throws adds nothing and the others still contribute, which makes all
-            // of its items look absent to the resolved detection below.
+            // A source that throws adds nothing and the others still contribute; the read is then
+            // marked incomplete.
             try { all.AddRange(await s(ct).ConfigureAwait(false)); }
-            catch { /* skip a broken source */ }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+            catch { complete = false; /* skip a broken source */ }
         }
         // The first item per Id wins, so source order sets precedence when two sources report the
         // same Id.
-        return all.GroupBy(i => i.Id).Select(g => g.First()).ToArray();
+        return (all.GroupBy(i => i.Id).Select(g => g.First()).ToArray(), complete);
     }
 
     public async Task<GetRemediationCenterResponse> GetAsync(GetRemediationCenterRequest request, CancellationToken cancellationToken)
     {
-        var all = await AggregateAsync(cancellationToken).ConfigureAwait(false);
+        var (all, complete) = await AggregateWithStatusAsync(cancellationToken).ConfigureAwait(false);
         var (dismissed, snoozed) = _actionState.Read();
         var now = _nowUtc();
         // A snooze only hides an item while its end time is still after now, and an expired snooze
@@ -73,15 +78,18 @@ public sealed class RemediationCommandHandler : IRemediationCommandHandler
         // source now, and is neither completed nor dismissed.
         foreach (var prev in _state.Seen())
         {
-            if (currentIds.Contains(prev.Id) || completedIds.Contains(prev.Id) || dismissed.Contains(prev.Id)) continue;
+            if (!complete || currentIds.Contains(prev.Id) || completedIds.Contains(prev.Id) || dismissed.Contains(prev.Id)) continue;
             // AddCompleted replaces any entry with the same Id, so a later manual Complete
             // overwrites this "resolved" entry.
             _state.AddCompleted(new RemediationStateStore.CompletedEntry(prev.Id, prev.Title, prev.Source, prev.Severity, now, "resolved"));
             _history.Append(new ActionHistoryItemDto(now, "Resolved", prev.Id, $"No longer reported: {prev.Title}."));
         }
-        // Only open items are remembered, so snoozed, dismissed and completed items are never
-        // auto-resolved on the next read.
-        _state.ReplaceSeen(open.Select(o => new RemediationStateStore.SeenEntry(o.Id, o.Title, o.Source, o.Severity)));
+        // Only open items are remembered (plus, after an incomplete read, previously seen items not
+        // reported now), so snoozed, dismissed and completed items are never auto-resolved on the next read.
+        _state.ReplaceSeen(open.Select(o => new RemediationStateStore.SeenEntry(o.Id, o.Title, o.Source, o.Severity))
+            .Concat(_state.Seen()
+                .Where(p => !complete && !currentIds.Contains(p.Id) && !completedIds.Contains(p.Id) && !dismissed.Contains(p.Id)))
+            .ToList());
 
         // Completed is read after the resolved pass so items resolved just now are included, and
         // the priority is fixed at 0.

@@ -1,5 +1,6 @@
 using LanteLin.Contracts;
 using LanteLin.Core.ActionCenter;
+using LanteLin.Core.Remediation;
 
 namespace LanteLin.Tests.Core.ActionCenter;
 
@@ -37,5 +38,27 @@ public sealed class ActionCenterTests : IDisposable
 
         var history = await handler.GetHistoryAsync(new GetActionHistoryRequest(10), CancellationToken.None);
         Assert.Equal(2, history.Items.Count);
+    }
+
+    [Fact]
+    public async Task Remediation_keeps_an_item_open_while_its_source_fails_and_resolves_it_once_the_source_drops_it()
+    {
+        IReadOnlyList<ActionItemDto> firewall = new[] { new ActionItemDto("fw", "Firewall", "High", "Firewall off", "", "") };
+        Func<IReadOnlyList<ActionItemDto>> answer = () => firewall;
+        var handler = new RemediationCommandHandler(
+            new List<Func<CancellationToken, Task<IReadOnlyList<ActionItemDto>>>> { _ => Task.FromResult(answer()) },
+            new ActionStateStore(Path.Combine(_dir.Path, "state.json")),
+            new ActionHistoryStore(Path.Combine(_dir.Path, "history.log")),
+            new RemediationStateStore(Path.Combine(_dir.Path, "remediation.json")));
+        async Task<RemediationCenterDto> ReadAsync() =>
+            (await handler.GetAsync(new GetRemediationCenterRequest(), CancellationToken.None)).Remediation;
+
+        Assert.Equal("fw", Assert.Single((await ReadAsync()).Open).Id);
+        answer = () => throw new IOException("firewall state could not be read");
+        Assert.Empty((await ReadAsync()).Completed);
+        answer = () => firewall;
+        Assert.Equal("fw", Assert.Single((await ReadAsync()).Open).Id);
+        answer = () => Array.Empty<ActionItemDto>();
+        Assert.Equal("fw", Assert.Single((await ReadAsync()).Completed).Id);
     }
 }
