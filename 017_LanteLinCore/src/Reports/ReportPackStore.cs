@@ -20,17 +20,19 @@ public sealed class ReportPackStore
     {
         try
         {
-            // All re-enters this lock from Save and Delete; that works because Monitor locks are
-            // re-entrant on the same thread.
+            // Save and Delete call Load directly while already holding this lock.
             lock (_gate)
             {
-                return File.Exists(_filePath)
-                    ? (JsonSerializer.Deserialize<List<ReportPackDto>>(File.ReadAllText(_filePath), Json) ?? new List<ReportPackDto>())
-                    : new List<ReportPackDto>();
+                return Load();
             }
         }
         catch { return new List<ReportPackDto>(); }
     }
+
+    private List<ReportPackDto> Load() =>
+        File.Exists(_filePath)
+            ? (JsonSerializer.Deserialize<List<ReportPackDto>>(File.ReadAllText(_filePath), Json) ?? new List<ReportPackDto>())
+            : new List<ReportPackDto>();
 
     public ReportPackDto? Get(string id) => All().FirstOrDefault(p => string.Equals(p.Id, id, StringComparison.OrdinalIgnoreCase));
 
@@ -48,7 +50,7 @@ public sealed class ReportPackStore
         {
             // Ids compare case-insensitively, so saving "ABC" replaces an existing "abc" instead
             // of duplicating it.
-            var list = All().Where(p => !string.Equals(p.Id, normalized.Id, StringComparison.OrdinalIgnoreCase)).ToList();
+            var list = Load().Where(p => !string.Equals(p.Id, normalized.Id, StringComparison.OrdinalIgnoreCase)).ToList();
             // An updated pack moves to the end of the list.
             list.Add(normalized);
             Persist(list);
@@ -60,18 +62,14 @@ public sealed class ReportPackStore
     {
         lock (_gate)
         {
-            Persist(All().Where(p => !string.Equals(p.Id, id, StringComparison.OrdinalIgnoreCase)).ToList());
+            Persist(Load().Where(p => !string.Equals(p.Id, id, StringComparison.OrdinalIgnoreCase)).ToList());
         }
     }
 
     private void Persist(List<ReportPackDto> list)
     {
-        try
-        {
-            var dir = Path.GetDirectoryName(_filePath);
-            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            File.WriteAllText(_filePath, JsonSerializer.Serialize(list, Json));
-        }
-        catch { }
+        var dir = Path.GetDirectoryName(_filePath);
+        if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+        File.WriteAllText(_filePath, JsonSerializer.Serialize(list, Json));
     }
 }
