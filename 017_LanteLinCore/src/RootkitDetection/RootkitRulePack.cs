@@ -46,7 +46,7 @@ public static class RootkitRulePack
         new CrossViewDiscrepancyRule(
             ruleId: "rootkit.service.registry-not-scm",
             category: "Rootkit.HiddenService",
-            severity: DetectionSeverity.Critical,
+            severity: DetectionSeverity.Warning,
             confidence: DetectionConfidence.Low,
             presentKind: "ServiceView.Registry",
             missingKind: "ServiceView.Scm",
