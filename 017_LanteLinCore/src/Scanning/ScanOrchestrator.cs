@@ -341,21 +341,25 @@ public sealed class ScanOrchestrator : IScanOrchestrator, IAsyncDisposable
         catch (OperationCanceledException)
         {
             bool byUser;
-            lock (_gate) { byUser = _cancelRequested; }
-            // Any cancellation the user did not request is treated as the timeout, since the only
-            // other source is the linked CancelAfter.
+            bool ownsStatus;
+            lock (_gate) { byUser = _cancelRequested || token.IsCancellationRequested; ownsStatus = _status.JobId == jobId; }
+            // A cancellation of the job token (user cancel, a newer scan or dispose) is reported as
+            // Cancelled; any other source is the linked CancelAfter, treated as the timeout.
             var state = byUser ? ScanState.Cancelled : ScanState.Failed;
             var err = byUser ? null : "Scan timed out.";
             // Starts from _status so the last reported target and start time are kept; the
             // counters are overwritten with the local totals.
-            UpdateAndReport(_status with
+            if (ownsStatus)
             {
-                State = state,
-                FilesScanned = filesScanned, ThreatsFound = threatsFound,
-                FilesUnscanned = filesUnscanned, FilesSkipped = filesSkipped,
-                CompletedAt = DateTimeOffset.UtcNow,
-                ErrorMessage = err
-            });
+                UpdateAndReport(_status with
+                {
+                    State = state,
+                    FilesScanned = filesScanned, ThreatsFound = threatsFound,
+                    FilesUnscanned = filesUnscanned, FilesSkipped = filesSkipped,
+                    CompletedAt = DateTimeOffset.UtcNow,
+                    ErrorMessage = err
+                });
+            }
         }
         catch (Exception ex)
         {
@@ -470,7 +474,7 @@ public sealed class ScanOrchestrator : IScanOrchestrator, IAsyncDisposable
             return true;
         }
 
-        if (_exclusions.HasHashRules)
+        if (_exclusions.HasHashRules && !IsOnlineOnlyPlaceholder(path))
         {
             try
             {
