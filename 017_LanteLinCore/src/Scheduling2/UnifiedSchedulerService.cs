@@ -26,8 +26,8 @@ public sealed class UnifiedSchedulerService : IAsyncDisposable {
     }
     async Task RunAsync(CancellationToken ct) {
         while (!ct.IsCancellationRequested) {
-            // A failing tick is swallowed so one bad task never stops the loop; the remaining
-            // tasks of that tick are skipped.
+            // A failing tick is swallowed so it never stops the loop; a task that throws is
+            // recorded as Failed inside the tick.
             try { await TickAsync(ct).ConfigureAwait(false); } catch { }
             // Cancellation during the wait ends the loop instead of starting another tick.
             try { await Task.Delay(_interval, ct).ConfigureAwait(false); } catch { break; }
@@ -44,7 +44,10 @@ public sealed class UnifiedSchedulerService : IAsyncDisposable {
             // format are placeholders required by the DTO.
             var sched = new ReportScheduleDto(task.Enabled, task.Frequency, ReportKind.Summary, ReportFormat.Json, task.Hour);
             if (ReportSchedulePolicy.IsDue(sched, now, task.LastRunUtc)) {
-                var (ok, _) = await _executor.RunAsync(task, ct).ConfigureAwait(false);
+                bool ok;
+                try { (ok, _) = await _executor.RunAsync(task, ct).ConfigureAwait(false); }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+                catch { ok = false; }
                 // All tasks in one tick share the same timestamp, taken before any of them ran.
                 _store.UpdateStatus(task.Id, now, ok ? "Success" : "Failed");
             }

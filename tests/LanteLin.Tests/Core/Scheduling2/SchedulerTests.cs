@@ -63,9 +63,26 @@ public sealed class SchedulerTests : IDisposable
         Assert.Equal(("Success", now), (store.Get(id)!.LastStatus, store.Get(id)!.LastRunUtc!.Value));
     }
 
+    [Fact]
+    public async Task Scheduler_loop_records_a_throwing_task_as_failed_and_still_runs_the_next_one()
+    {
+        var now = DateTimeOffset.Parse("2026-03-10T08:00:00Z");
+        var store = new ScheduledTaskStore(Path.Combine(_dir.Path, "tasks.json"));
+        var throwing = store.Save(NewTask(ScheduleFrequency.Daily, null) with { Title = "Throws" });
+        var next = store.Save(NewTask(ScheduleFrequency.Daily, null));
+
+        await using (var loop = new UnifiedSchedulerService(store, new Executor(), TimeSpan.FromHours(1), () => now))
+        {
+            loop.Start();
+            for (var i = 0; i < 100 && store.Get(next.Id)!.LastRunUtc is null; i++) await Task.Delay(50);
+        }
+
+        Assert.Equal(("Failed", "Success"), (store.Get(throwing.Id)!.LastStatus, store.Get(next.Id)!.LastStatus));
+    }
+
     private sealed class Executor : IScheduledTaskExecutor
     {
         public Task<(bool Success, string? Error)> RunAsync(ScheduledTaskDto task, CancellationToken cancellationToken) =>
-            Task.FromResult<(bool, string?)>((true, null));
+            task.Title == "Throws" ? throw new IOException("disk full") : Task.FromResult<(bool, string?)>((true, null));
     }
 }
