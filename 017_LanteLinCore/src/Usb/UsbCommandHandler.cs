@@ -38,10 +38,8 @@ public sealed class UsbCommandHandler : IUsbCommandHandler
     {
         ArgumentNullException.ThrowIfNull(request);
         // The stored value is the normalized one, and it is what gets audited and returned.
-        // Success is reported as true even if the write failed, since Set swallows I/O errors.
+        // A failed write throws from Set, so nothing is audited or reported as stored.
         var stored = _policy.Set(request.Policy);
-        // The audit entry is written after the policy store call, whether or not the file write
-        // succeeded.
         _audit.Append(new UsbAuditRecord(_nowUtc(), "PolicyChanged", $"Mode={stored.Mode}, ScanOnInsert={stored.ScanOnInsert}"));
         return Task.FromResult(new SetUsbPolicyResponse(true, stored));
     }

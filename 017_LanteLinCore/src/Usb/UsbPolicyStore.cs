@@ -57,22 +57,16 @@ public sealed class UsbPolicyStore
     public UsbPolicyDto Set(UsbPolicyDto policy)
     {
         var normalized = Normalize(policy);
-        try
+        lock (_gate)
         {
-            lock (_gate)
+            var directory = Path.GetDirectoryName(_filePath);
+            if (!string.IsNullOrEmpty(directory))
             {
-                var directory = Path.GetDirectoryName(_filePath);
-                if (!string.IsNullOrEmpty(directory))
-                {
-                    Directory.CreateDirectory(directory);
-                }
-                // A write failure is swallowed and the normalized value is still returned, so
-                // callers cannot tell that it was not persisted.
-                File.WriteAllText(_filePath, JsonSerializer.Serialize(normalized, Json));
+                Directory.CreateDirectory(directory);
             }
-        }
-        catch
-        {
+            // A write failure propagates to the caller, so a value that was not persisted is
+            // never returned as stored.
+            File.WriteAllText(_filePath, JsonSerializer.Serialize(normalized, Json));
         }
         return normalized;
     }
