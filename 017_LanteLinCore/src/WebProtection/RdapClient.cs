@@ -84,9 +84,9 @@ public sealed class RdapClient : IRdapClient
             await using var stream = await response.Content.ReadAsStreamAsync(cts.Token).ConfigureAwait(false);
             var parsed = ParseDomain(stream);
 
-            // ParseDomain never returns Unavailable, so Degraded answers (no registration date, or
-            // unparsable JSON) are cached for the full TTL along with Ok ones.
-            if (parsed.Status != RdapLookupStatus.Unavailable)
+            // Only Ok answers are cached; Degraded ones (no registration date, or unparsable JSON)
+            // are retried on the next lookup.
+            if (parsed.Status == RdapLookupStatus.Ok)
                 _cache.Put(domain, parsed, _nowUtc());
 
             return parsed;
