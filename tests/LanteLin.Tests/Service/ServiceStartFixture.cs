@@ -107,7 +107,7 @@ public sealed class ServiceStartFixture : IAsyncLifetime
         return Process.Start(psi)!;
     }
 
-    /// <summary>The service as built beside this test build: &lt;repo&gt;/002_LanteLinService/bin/&lt;config&gt;/net10.0.</summary>
+    /// <summary>The service as built beside this test build: &lt;repo&gt;/LanteLin.Service/bin/&lt;config&gt;/net10.0.</summary>
     private static string ServiceAssemblyPath()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
@@ -115,7 +115,7 @@ public sealed class ServiceStartFixture : IAsyncLifetime
             dir = dir.Parent;
         if (dir is null) throw new InvalidOperationException("LanteLin.sln not found above " + AppContext.BaseDirectory);
         var config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-        var dll = Path.Combine(dir.FullName, "002_LanteLinService", "bin", config, "net10.0", "LanteLin.Service.dll");
+        var dll = Path.Combine(dir.FullName, "LanteLin.Service", "bin", config, "net10.0", "LanteLin.Service.dll");
         if (!File.Exists(dll)) throw new FileNotFoundException("Build the service first.", dll);
         return dll;
     }
