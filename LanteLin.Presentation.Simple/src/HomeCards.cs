@@ -39,7 +39,7 @@ public static class HomeCards
         Build(p, DateTimeOffset.UtcNow);
 
     /// <remarks>
-    /// Card semantics (constitution §4 — derived observations, never fabricated; T013 taxonomy).
+    /// Card semantics (derived observations, never fabricated).
     /// Antivirus needs two proofs: real-time protection is running and the detection engine
     /// can produce results. If either one is a problem, the card needs attention. Firewall and
     /// Self-Defence are independent category statuses (derived observations, never fabricated).
@@ -93,7 +93,7 @@ public static class HomeCards
             StateText: StateText(kind),
             SubText: state,
             DetailText: sub,
-            // T013: the recovery action the service knows for this card — never one we invent.
+            // The recovery action the service knows for this card — never one we invent.
             ActionKey: needsUpdate ? "update-definitions" : "",
             ActionText: needsUpdate ? "Update definitions" : "");
     }
@@ -122,14 +122,14 @@ public static class HomeCards
                 : kind == "Good"
                     ? "The Windows Firewall posture is observed healthy across its profiles."
                     : "The Windows Firewall state has not been read yet.",
-            // T013: the only action offered opens Windows Security; the firewall is not changed here.
+            // The only action offered opens Windows Security; the firewall is not changed here.
             ActionKey: kind == "Warn" ? "open-windows-firewall" : "",
             ActionText: kind == "Warn" ? "Open Windows Security" : "");
     }
 
     private static HomeCard SelfDefence(SimplePosture p)
     {
-        // T013: a card MAY act only when the service can prove resolving the finding can resolve
+        // A card MAY act only when the service can prove resolving the finding can resolve
         // it. Tamper findings are recovered (or honestly named) per the service's own taxonomy,
         // which the UI receives as finding ids — never inferred from prose.
         var kind = CardStateKind(p.Tamper);

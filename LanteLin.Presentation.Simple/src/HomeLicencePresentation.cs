@@ -4,7 +4,7 @@ namespace LanteLin.Presentation.Simple;
 
 /// <summary>
 /// Immutable dashboard status-banner presentation derived from the service's proven
-/// <see cref="LicenseStatus"/> and T042 <see cref="LicenseObservationState"/>.
+/// <see cref="LicenseStatus"/> and <see cref="LicenseObservationState"/>.
 /// <para>
 /// No raw access-code value ever flows through this type — only the status the service
 /// has already classified proven. The "your trial ends in N day(s)" warning lives inside

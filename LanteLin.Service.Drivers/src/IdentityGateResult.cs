@@ -3,7 +3,7 @@ using LanteLin.Contracts;
 
 namespace LanteLin.Service.Drivers;
 
-/// <summary>Ordered identity-gate evidence (TCP-3E) + result.</summary>
+/// <summary>Ordered identity-gate evidence + result.</summary>
 public sealed record IdentityGateResult(
     bool Established,
     DriverReasonCode Reason,

@@ -5,7 +5,7 @@ using LanteLin.Core.KernelEvidence;
 namespace LanteLin.Service.Drivers;
 
 /// <summary>
-/// Production Kernel evidence contributor (TCP-3D): drains the bounded buffer the
+/// Production Kernel evidence contributor: drains the bounded buffer the
 /// driver has already populated (no scans, no new kernel work) and emits normalized
 /// evidence for the detection fusion layer. Never throws — a failing reader yields no
 /// evidence and the service/UI still contribute. Subjects are <c>pid:{n}</c> of the

@@ -7,11 +7,11 @@ namespace LanteLin.Service.Drivers;
 
 /// <summary>
 /// Production <see cref="IKernelEvidenceAuthority"/> +
-/// <see cref="IKernelEvidenceAuthorityControl"/> (TCP-3F). Not granted by
+/// <see cref="IKernelEvidenceAuthorityControl"/>. Not granted by
 /// default — trusting the driver's events as evidence must be enabled
 /// deliberately.
 ///
-/// The generation counter (TCP-3F.5) lets callers close the
+/// The generation counter lets callers close the
 /// check-then-use TOCTOU: any Grant/Revoke transition increments it, so
 /// a read/drain that began under generation G can be rejected at the
 /// post-check (<see cref="IsCurrent"/>) if the authority has since
@@ -79,8 +79,7 @@ public sealed class KernelEvidenceAuthority : IKernelEvidenceAuthorityControl, I
 
 /// <summary>Authority-gated event reader: every read/drain first checks the
 /// authority, captures the generation, then re-checks after the wrapped read
-/// so a Revoke/re-Grant during the read window rejects the stale result
-/// (TCP-3F.5).</summary>
+/// so a Revoke/re-Grant during the read window rejects the stale result.</summary>
 public sealed class AuthorityGatedEventReader : IKernelEventReader
 {
     private readonly IKernelEventReader _inner;
@@ -135,7 +134,7 @@ public sealed class AuthorityGatedEventReader : IKernelEventReader
 /// <summary>Authority-gated evidence source: kernel events become detection
 /// Evidence ONLY while the authority is granted; otherwise the source is
 /// reported Unavailable to the detection intelligence and contributes
-/// nothing. TCP-3F.5 adds the same generational post-read check
+/// nothing. It adds the same generational post-read check
 /// AuthorityGatedEventReader uses.</summary>
 public sealed class AuthorityGatedEvidenceSource : IEvidenceSource
 {

@@ -4,7 +4,7 @@ using LanteLin.Core.KernelEvidence;
 namespace LanteLin.Service.Drivers;
 
 /// <summary>
-/// Production evidence-query handler (TCP-3B): drains what the driver has already
+/// Production evidence-query handler: drains what the driver has already
 /// buffered (the drain performs no user-mode kernel work) and builds the redacted
 /// evidence projection. Never throws — a failing reader yields an honest
 /// <c>Available=false</c> evidence.

@@ -4,7 +4,7 @@ using LanteLin.Contracts;
 namespace LanteLin.Service.Drivers;
 
 /// <summary>
-/// Establishes the installed driver's identity (TCP-3E), one recorded step each: the signed
+/// Establishes the installed driver's identity, one recorded step each: the signed
 /// manifest's entry for this package, the SCM image path resolved to the expected binary, the
 /// binary's size and SHA-256 against the manifest, its Authenticode signature, and the approved
 /// signer. The first failing step ends the evaluation with its reason.

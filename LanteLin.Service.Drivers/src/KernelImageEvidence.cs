@@ -1,7 +1,7 @@
 namespace LanteLin.Service.Drivers;
 
 /// <summary>
-/// Decoded evidence Flags for an image-load wire record (TCP-3B v5).
+/// Decoded evidence Flags for an image-load wire record (v5).
 /// </summary>
 public readonly record struct KernelImageEvidence(
     bool SystemModeImage,

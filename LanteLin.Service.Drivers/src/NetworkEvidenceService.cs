@@ -4,7 +4,7 @@ using LanteLin.Core.NetworkEvidence;
 namespace LanteLin.Service.Drivers;
 
 /// <summary>
-/// Network connection evidence (TCP-4A): drains the network component's events when it is
+/// Network connection evidence: drains the network component's events when it is
 /// present, otherwise reads the established TCP connections from user mode, and keeps the most
 /// recent <c>capacity</c> connections for the snapshot. Observe-only; never throws.
 /// </summary>

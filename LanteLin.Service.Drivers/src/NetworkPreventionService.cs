@@ -6,7 +6,7 @@ using LanteLin.Kernel.Contracts;
 namespace LanteLin.Service.Drivers;
 
 /// <summary>
-/// Operator-approved network blocking (TCP-4C). Holds the configured rules and the on/off switch,
+/// Operator-approved network blocking. Holds the configured rules and the on/off switch,
 /// refuses any address the safety allowlist protects, and mirrors the rules into the prevention
 /// driver while enforcement is on and the driver is present (driver-gated). Every change is
 /// audited and handed to <c>onChanged</c> so the host can persist it. The heartbeat expires

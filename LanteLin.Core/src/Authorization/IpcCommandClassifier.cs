@@ -3,12 +3,12 @@ using LanteLin.Contracts;
 namespace LanteLin.Core.Authorization;
 
 /// <summary>
-/// Defines the normative Phase 1 IPC command classification.
+/// Defines the normative IPC command classification.
 /// </summary>
 public static class IpcCommandClassifier
 {
     /// <summary>
-    /// Returns the committed Phase 1 classification for the supplied command.
+    /// Returns the committed classification for the supplied command.
     /// </summary>
     public static GateCategory? Classify(IpcCommand command)
     {

@@ -63,7 +63,7 @@ public sealed class BackupService : IBackupCommandHandler
             // inside a folder being backed up.
             string zipFullPath = Path.GetFullPath(zipPath);
 
-            // FB-014: one stamp captured for the whole archive, recorded in the manifest so
+            // One stamp captured for the whole archive, recorded in the manifest so
             // BackupHealth never has to trust the file system clock.
             DateTimeOffset createdUtc = _nowUtc().ToUniversalTime();
 
@@ -139,7 +139,7 @@ public sealed class BackupService : IBackupCommandHandler
                 }
             }
 
-            // FB-014: a backup that cannot record its own creation time is never reported as a
+            // A backup that cannot record its own creation time is never reported as a
             // success. A manifest that is missing or unreadable after a successful build is a
             // writer fault.
             if (ReadManifestCreatedUtc(zipPath) is null)
@@ -183,10 +183,10 @@ public sealed class BackupService : IBackupCommandHandler
     /// <summary>Folder name of the LanteLin backup manifest.</summary>
     internal const string ManifestFolderName = ".vgbackup";
 
-    /// <summary>Manifest schema version written by <see cref="BackupService"/> (FB-014).</summary>
+    /// <summary>Manifest schema version written by <see cref="BackupService"/>.</summary>
     internal const string ManifestSchemaVersion = "vg-backup-1";
 
-    /// <summary>UTC ISO-8601 instant format (FB-027).</summary>
+    /// <summary>UTC ISO-8601 instant format.</summary>
     internal const string TimestampFormat = "yyyy-MM-ddTHH:mm:ssZ";
 
     /// <summary>How long after its creation a backup still counts as recent protection.</summary>
@@ -224,7 +224,7 @@ public sealed class BackupService : IBackupCommandHandler
             // Existing files at the destination are overwritten without warning.
             ZipFile.ExtractToDirectory(request.BackupPath, request.DestinationDir, overwriteFiles: true);
 
-            // FB-014: the manifest is backup metadata, not restored user data, so its
+            // The manifest is backup metadata, not restored user data, so its
             // extracted folder is removed.
             try
             {
@@ -292,7 +292,7 @@ public sealed class BackupService : IBackupCommandHandler
 
     /// <summary>
     /// Writes the backup manifest — the only trustworthy record of when the archive was
-    /// actually made (FB-014). It travels inside the archive.
+    /// actually made. It travels inside the archive.
     /// </summary>
     private static void WriteManifest(ZipArchive zip, DateTimeOffset createdUtc)
     {
@@ -312,7 +312,7 @@ public sealed class BackupService : IBackupCommandHandler
 
     /// <summary>
     /// Reads the backup manifest's creation instant, or <c>null</c> when the archive has no
-    /// readable LanteLin manifest (FB-014: callers treat it as not recorded —
+    /// readable LanteLin manifest (callers treat it as not recorded —
     /// never fall back to file times).
     /// </summary>
     internal static DateTimeOffset? ReadManifestCreatedUtc(string backupPath)

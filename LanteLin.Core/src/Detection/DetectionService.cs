@@ -3,7 +3,7 @@ using LanteLin.Contracts;
 namespace LanteLin.Core.Detection;
 
 /// <summary>
-/// The product-integrated detection engine (TCP-3C). Collects <see cref="EvidenceItem"/> from the
+/// The product-integrated detection engine. Collects <see cref="EvidenceItem"/> from the
 /// registered sources, runs the registered rules, and serves the resulting <see cref="Finding"/>s with a
 /// full explainability trail so the UI/agent can show evidence → chain → confidence → action.
 ///
