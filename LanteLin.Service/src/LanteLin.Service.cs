@@ -1042,7 +1042,7 @@ public sealed partial class ServiceWorker : BackgroundService
             Path.Combine(productDataRoot, "Scheduler", "tasks.json"));
         var taskExecutor = new LanteLin.Service.Scheduling2.ServiceScheduledTaskExecutor(
             reportHandler, reportPackHandler, reportsDir);
-        var scanScheduleMirror = LanteLin.Core.Scheduling2.T1aScanScheduleMirror.Create(
+        var scanScheduleMirror = LanteLin.Core.Scheduling2.ScanScheduleMirror.Create(
             scope.GetScheduledScanSettings);
         scope.schedulerHandler = new LanteLin.Core.Scheduling2.UnifiedSchedulerHandler(
             scope.scheduledTaskStore, taskExecutor, scanScheduleMirror);

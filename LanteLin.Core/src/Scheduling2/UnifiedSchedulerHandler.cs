@@ -38,7 +38,7 @@ public sealed class UnifiedSchedulerHandler : IUnifiedSchedulerHandler {
     public Task<SaveScheduledTaskResponse> SaveTaskAsync(SaveScheduledTaskRequest request, CancellationToken cancellationToken) {
         ArgumentNullException.ThrowIfNull(request);
         if (request.Task is null) return Task.FromResult(new SaveScheduledTaskResponse(false, null, "No task given."));
-        if (!IsRunnable(request.Task) || string.Equals(request.Task.Id, T1aScanScheduleMirror.TaskId, StringComparison.OrdinalIgnoreCase))
+        if (!IsRunnable(request.Task) || string.Equals(request.Task.Id, ScanScheduleMirror.TaskId, StringComparison.OrdinalIgnoreCase))
             return Task.FromResult(new SaveScheduledTaskResponse(false, null, "Scan schedules are edited in Settings."));
         var saved = _store.Save(request.Task);
         return Task.FromResult(new SaveScheduledTaskResponse(true, saved with { NextRunUtc = NextRun(saved, _nowUtc()) }, null));

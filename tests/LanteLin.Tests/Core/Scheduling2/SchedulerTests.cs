@@ -33,14 +33,14 @@ public sealed class SchedulerTests : IDisposable
         var now = DateTimeOffset.Parse("2026-03-10T08:00:00Z");
         var store = new ScheduledTaskStore(Path.Combine(_dir.Path, "tasks.json"));
         var handler = new UnifiedSchedulerHandler(store, new Executor(),
-            T1aScanScheduleMirror.Create(() => new ScheduledScanSettings()), () => now);
+            ScanScheduleMirror.Create(() => new ScheduledScanSettings()), () => now);
 
         SaveScheduledTaskResponse saved = await handler.SaveTaskAsync(new SaveScheduledTaskRequest(NewTask(ScheduleFrequency.Daily, null)), CancellationToken.None);
         RunScheduledTaskNowResponse ran = await handler.RunNowAsync(new RunScheduledTaskNowRequest(saved.Task!.Id), CancellationToken.None);
         IReadOnlyList<ScheduledTaskDto> tasks = (await handler.GetTasksAsync(new GetScheduledTasksRequest(), CancellationToken.None)).Tasks;
 
         Assert.True(ran.Success);
-        Assert.Equal(T1aScanScheduleMirror.TaskId, tasks[0].Id);
+        Assert.Equal(ScanScheduleMirror.TaskId, tasks[0].Id);
         Assert.Equal(("Success", now, DateTimeOffset.Parse("2026-03-11T06:00:00Z")), (tasks[1].LastStatus, tasks[1].LastRunUtc!.Value, tasks[1].NextRunUtc!.Value));
         Assert.False((await handler.SaveTaskAsync(new SaveScheduledTaskRequest(tasks[0]), CancellationToken.None)).Success);
     }
@@ -51,7 +51,7 @@ public sealed class SchedulerTests : IDisposable
         var now = DateTimeOffset.Parse("2026-03-10T08:00:00Z");
         var store = new ScheduledTaskStore(Path.Combine(_dir.Path, "tasks.json"));
         var handler = new UnifiedSchedulerHandler(store, new Executor(),
-            T1aScanScheduleMirror.Create(() => new ScheduledScanSettings()), () => now);
+            ScanScheduleMirror.Create(() => new ScheduledScanSettings()), () => now);
         string id = (await handler.SaveTaskAsync(new SaveScheduledTaskRequest(NewTask(ScheduleFrequency.Daily, null)), CancellationToken.None)).Task!.Id;
 
         await using (var loop = new UnifiedSchedulerService(store, new Executor(), TimeSpan.FromHours(1), () => now))

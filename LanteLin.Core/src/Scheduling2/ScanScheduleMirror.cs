@@ -13,7 +13,7 @@ namespace LanteLin.Core.Scheduling2;
 /// <para>The provider is re-invoked per call so the value always reflects the
 /// latest saved schedule.</para>
 /// </summary>
-public static class T1aScanScheduleMirror {
+public static class ScanScheduleMirror {
     public const string TaskId = "t1a-scan";
 
     public static Func<ScheduledTaskDto> Create(Func<ScheduledScanSettings> currentScheduled) {
