@@ -73,14 +73,14 @@ public sealed partial class ServiceWorker : BackgroundService
             {
                 if (!scope.runtime.EngineSelection.EnableClamAv)
                 {
-                    // The record copy leaves the loaded snapshot untouched. Only the saved copy
-                    // and the rebound runtime see ClamAV turned on, while the snapshot keeps the
-                    // values as they were read from disk.
+                    // The snapshot takes the saved settings too, so the settings handler's startup
+                    // copy and the current-settings reads see ClamAV turned on as it is on disk.
                     var updatedSettings = scope.settingsSnapshot.Settings with
                     {
                         Engines = scope.settingsSnapshot.Settings.Engines with { ClamAvEnabled = true }
                     };
                     await scope.settingsStore.SaveAsync(updatedSettings, cancellationToken);
+                    scope.settingsSnapshot = scope.settingsSnapshot with { Settings = updatedSettings };
                     // Rebinding here makes every later step that reads scope.runtime, including
                     // engine selection, the clamd supervisor and the startup report, see ClamAV as
                     // enabled on this run without waiting for a restart.

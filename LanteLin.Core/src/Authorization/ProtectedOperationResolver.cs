@@ -216,8 +216,7 @@ public sealed class ProtectedOperationResolver
         if (!existing.Enabled) return ResolvedProtection.NotProtected;   // disable probe: disabled -> disabled no-op
         // Not stored as a protection entry: not a locked disable.
         if (!IsProtectionSchedule(existing)) return ResolvedProtection.NotProtected;
-        // Both the stored entry and the requested one must be protection schedules.
-        if (!IsProtectionSchedule(r.Task)) return ResolvedProtection.NotProtected;
+        // The stored entry decides: retyping a protection schedule while disabling it is still a locked disable.
         return ResolvedProtection.Protect(id + "|disabled", ProtectedOperationId.ScheduledProtectionTask);
     }
 

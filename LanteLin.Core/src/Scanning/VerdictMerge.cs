@@ -15,9 +15,9 @@ namespace LanteLin.Core.Scanning;
 /// every other such verdict reported by a different engine, capped at <c>100</c>.
 /// </description></item>
 /// <item><description>
-/// Otherwise, any <see cref="EngineOutcome.Blocked"/> or <see cref="EngineOutcome.Suspicious"/> verdict at
-/// or above <see cref="SuspiciousMin"/> but below <see cref="BlockThreshold"/> yields
-/// <c>Outcome = Suspicious</c> with the lead verdict's own confidence.
+/// Otherwise, any <see cref="EngineOutcome.Blocked"/> verdict at or above <see cref="SuspiciousMin"/> but
+/// below <see cref="BlockThreshold"/>, or <see cref="EngineOutcome.Suspicious"/> verdict at or above
+/// <see cref="SuspiciousMin"/>, yields <c>Outcome = Suspicious</c> with the lead verdict's own confidence.
 /// </description></item>
 /// <item><description>
 /// Otherwise, if any engine reported <see cref="EngineOutcome.Clean"/>, the merge is <c>Clean</c>.
@@ -103,11 +103,11 @@ public static class VerdictMerge
             return new MergedVerdict(EngineOutcome.Blocked, leadVerdict.Category, leadVerdict.ThreatName, raisedConfidence, leadVerdict.EngineId);
         }
 
-        // Rule 2: a finding between SuspiciousMin and BlockThreshold is reported as Suspicious.
+        // Rule 2: any other finding at or above SuspiciousMin is reported as Suspicious (rule 1 has
+        // already taken every Blocked verdict at or above BlockThreshold).
         var suspiciousCandidates = verdicts
             .Where(v => v.Outcome is EngineOutcome.Blocked or EngineOutcome.Suspicious
-                        && v.Confidence >= SuspiciousMin
-                        && v.Confidence < BlockThreshold)
+                        && v.Confidence >= SuspiciousMin)
             .OrderByDescending(v => v.Confidence)
             .ThenBy(Rank)
             .ThenBy(v => v.EngineId, StringComparer.Ordinal)
@@ -117,8 +117,8 @@ public static class VerdictMerge
         // as Suspicious, with no consensus boost.
         if (suspiciousCandidates.Count > 0)
         {
-            // Confidence passes through unchanged and stays in the 20 to 74 range by construction
-            // of the filter above.
+            // Confidence passes through unchanged; it is at least 20 by construction of the filter
+            // above.
             var lead = suspiciousCandidates[0];
             return new MergedVerdict(EngineOutcome.Suspicious, lead.Category, lead.ThreatName, lead.Confidence, lead.EngineId);
         }

@@ -28,6 +28,7 @@ public sealed class ScanningTests : IDisposable
         Assert.Equal("a", blocked.LeadEngineId);
 
         Assert.Equal(EngineOutcome.Suspicious, VerdictMerge.Merge([V("a", EngineOutcome.Blocked, 50), V("b", EngineOutcome.Clean, 0)], priorities).Outcome);
+        Assert.Equal(EngineOutcome.Suspicious, VerdictMerge.Merge([V("a", EngineOutcome.Suspicious, 80), V("b", EngineOutcome.Clean, 0)], priorities).Outcome);
         Assert.Equal(EngineOutcome.Clean, VerdictMerge.Merge([V("a", EngineOutcome.Unavailable, 0), V("b", EngineOutcome.Clean, 0)], priorities).Outcome);
         Assert.Equal(EngineOutcome.Unavailable, VerdictMerge.Merge([V("a", EngineOutcome.Timeout, 0), V("b", EngineOutcome.Unavailable, 0)], priorities).Outcome);
     }

@@ -129,6 +129,9 @@ public sealed class ControlJobTests(ServiceStartFixture service)
         var payload = IpcJson.Serialize(new AddExclusionRequest(ExclusionKind.Path, folder, ExclusionReason.UserAccepted, "j26"));
         var otherPayload = IpcJson.Serialize(new AddExclusionRequest(ExclusionKind.Path, folder + "-other", ExclusionReason.UserAccepted, "j26"));
 
+        var schedule = (await client.SaveScheduledTaskAsync(new ScheduledTaskDto("", "j26 protection", ScheduledTaskType.Protection,
+            "Privacy", ScheduleFrequency.Weekly, 23, true, null, "", null, false), None)).Task!;
+
         Assert.False((await client.ConfigureAuthorizationPasswordAsync("short", None)).Success);
         Assert.True((await client.ConfigureAuthorizationPasswordAsync("Correct-Horse-42", None)).Success);
         string? ruleId = null;
@@ -146,6 +149,9 @@ public sealed class ControlJobTests(ServiceStartFixture service)
             var elsewhere = await client.SendAsync(IpcCommand.AddExclusion, otherPayload, token.TokenId, None);
             Assert.False(elsewhere.Success);
             Assert.Null(elsewhere.Required);
+            // Disabling a protection schedule stays protected when the same save retypes it.
+            var retyped = IpcJson.Serialize(new SaveScheduledTaskRequest(schedule with { Type = ScheduledTaskType.Scan, Enabled = false }));
+            Assert.NotNull((await client.SendAsync(IpcCommand.SaveScheduledTask, retyped, null, None)).Required);
 
             var again = (await client.SendAsync(IpcCommand.AddExclusion, payload, null, None)).Required!;
             var second = await client.AuthorizeRequirementAsync(again.RequirementId, "Correct-Horse-42", None);
@@ -166,6 +172,7 @@ public sealed class ControlJobTests(ServiceStartFixture service)
             if ((await client.GetAuthorizationStatusAsync(None)).Status.Configured)
                 new AuthorizationVerifier(new JsonAuthorizationStore(UserDataFile("authorization.json"))).RemovePassword();
             if (ruleId is not null) await client.RemoveExclusionAsync(new RemoveExclusionRequest(ruleId), None);
+            await client.DeleteScheduledTaskAsync(schedule.Id, None);
         }
         Assert.False((await client.GetAuthorizationStatusAsync(None)).Status.Configured);
     }
